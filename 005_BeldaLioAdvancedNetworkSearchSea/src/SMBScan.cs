@@ -1,0 +1,156 @@
+using BeldaLio.AdvancedNetworkSearch.Config;
+using BeldaLio.AdvancedNetworkSearch.Logs;
+using System;
+using System.Threading;
+
+namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
+{
+    public class SMBScan : ThreadRoutine
+    {
+        public SMBScan()
+        {
+        }
+
+        /// <summary>
+        /// Kill is cleared only after the thread has started. A stop requested in between is lost.
+        /// </summary>
+        public override void Start()
+        {
+            Logs.WriteLog(LogMode.Warning, "(SMB) Start thread for search shares");
+            this.thread = new Thread(new ThreadStart(this.GoScan));
+            this.thread.Start();
+            this.Kill = false;
+        }
+
+        /// <summary>
+        /// Sleeps 3 seconds after a host was processed and 30 seconds when idle. Kill is checked
+        /// only between passes.
+        /// </summary>
+        protected override void GoScan()
+        {
+            try
+            {
+                do
+                {
+                    if (this.ScanningProc())
+                    {
+                        Thread.Sleep(0xbb8);
+                    }
+                    else
+                    {
+                        Thread.Sleep(0x7530);
+                    }
+                    this.ScaningHost = " ";
+                }
+                while (!this.Kill);
+                Logs.WriteLog(LogMode.Warning, "(SMB) End thread for search Shares");
+            }
+            catch (ThreadAbortException exception)
+            {
+                Logs.WriteLog(LogMode.Error, "(SMB) " + exception.Message);
+            }
+            catch (Exception exception2)
+            {
+                Logs.WriteLog(LogMode.Error, "(SMB) " + exception2.Message);
+            }
+            this.SetStop();
+        }
+
+        /// <summary>
+        /// Handles at most one host per call, and returns true after the first host it claims and
+        /// connects to.
+        /// </summary>
+        private bool ScanningProc()
+        {
+            this.IsScanning = true;
+            var hostsToSharesScan = ServiceSQL.GetHostsToSharesScan(SearchType.SMB);
+            if (hostsToSharesScan.Rows.Count == 0)
+            {
+                this.IsScanning = false;
+                return false;
+            }
+            for (int i = 0; i < hostsToSharesScan.Rows.Count; i++)
+            {
+                this.IsScanning = true;
+                int hostID = int.Parse(hostsToSharesScan.Rows[i]["ID"].ToString());
+                // The database claim ensures that only one worker scans a given host.
+                if (ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB))
+                {
+                    this.IsScanning = true;
+                    this.IsScanning = false;
+                    this.ScaningHost = hostsToSharesScan.Rows[i]["IP"].ToString();
+                    string server = hostsToSharesScan.Rows[i]["IP"].ToString();
+                    // The exceptions value is read but never used. GetShares receives null
+                    // instead.
+                    hostsToSharesScan.Rows[i]["exceptions"].ToString();
+                    Logs.WriteLog(LogMode.Warning, "(SMB) Starting scan " + server + "...");
+                    Folder shares = Folder.GetShares(server, null);
+                    if (shares == null)
+                    {
+                        // -1 marks the host as unreachable, as distinct from a real total size.
+                        ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.SMB);
+                        Logs.WriteLog(LogMode.Warning, "(SMB) Can't connect to host " + server + ".");
+                    }
+                    else
+                    {
+                        if (shares.IsEmpty)
+                        {
+                            Logs.WriteLog(LogMode.Warning, "(SMB) " + server + " can't connect to host or has no shares.");
+                        }
+                        else
+                        {
+                            this.IsSaving = true;
+                            this.IsScanning = false;
+                            Logs.WriteLog(LogMode.Warning, "(SMB) Scanning " + server + " done");
+                            Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server);
+                            shares.UpdateSQL(hostID, SearchType.SMB);
+                            Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server + " done");
+                        }
+                        // An empty result is still committed, with the size it measured.
+                        ServiceSQL.SetEndHostScanShares(hostID, shares.SizeWithSubDirectory, SearchType.SMB);
+                        Logs.WriteLog(LogMode.Warning, "(SMB) Commit " + server + " done");
+                        this.ScaningHost = " ";
+                        this.IsScanning = false;
+                        this.IsSaving = false;
+                        this.IsScanning = false;
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// A host is due when LastTimeScan plus ScanEvery is not later than now. The defaults are
+        /// ten years ago and three days.
+        /// </summary>
+        private bool CheckHost(System.Data.DataTable table, int index)
+        {
+            DateTime time;
+            try
+            {
+                time = DateTime.Parse(table.Rows[index]["LastTimeScan"].ToString());
+            }
+            catch
+            {
+                time = DateTime.Now.AddYears(-10);
+            }
+            TimeSpan span;
+            try
+            {
+                span = TimeSpan.Parse(table.Rows[index]["ScanEvery"].ToString());
+            }
+            catch
+            {
+                span = TimeSpan.FromDays(3.0);
+            }
+            DateTime time2 = time.AddMinutes(span.TotalMinutes);
+            return (time2 <= DateTime.Now);
+        }
+
+        public void StopScan()
+        {
+            this.Kill = true;
+        }
+    }
+}
