@@ -21,13 +21,33 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			return CreateLog(path + "\\log.txt");
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static bool CreateLog(string fileName)
 		{
-			return true;
+			try
+			{
+				File.AppendAllText(fileName, "");
+				logFile = fileName;
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void WriteLog(string str)
 		{
+			LockLogFile = true;
+			try
+			{
+				File.AppendAllText(logFile, System.DateTime.Now.ToString() + "  " + str + "\r\n");
+			}
+			catch
+			{
+			}
+			LockLogFile = false;
 		}
 
 		public static void WriteLog(LogMode mode, object str)
@@ -53,6 +73,18 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 		Info,
 		Warning,
 		Verbose,
-		Debug
+		Debug,
+		Critical = System,
+		Message = Info,
+		Good = Debug,
+		Detailed = Verbose,
+		Short = Error,
+		Medium = Info,
+		INFO = Info,
+		TRACE = Debug,
+		ERROR = Error,
+		WARNING = Warning,
+		trace = Debug,
+		file = Error
 	}
 }

@@ -158,7 +158,7 @@ namespace BeldaLio.SearchEngine.Service
             }
             Configuration.SetPermission();
             Configuration.Statistica.SetPermission();
-            Configuration.SqlServerType = SQLServerType.Firebird;
+            Configuration.SqlServerType = SQLServerType.Embedded;
             Configuration.WebFileLocation = almostAPath + @"\WebPanel";
             Configuration.DatabaseName = almostAPath + @"\SearchStorage.fdb";
             //Start web panel

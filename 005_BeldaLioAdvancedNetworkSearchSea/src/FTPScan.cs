@@ -1,7 +1,6 @@
 namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 {
     using BeldaLio.AdvancedNetworkSearch.Config;
-    using BeldaLio.AdvancedNetworkSearch.Logs;
     using System;
     using System.Data;
     using System.Threading;

@@ -2,7 +2,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 {
     using BeldaLio.AdvancedNetworkSearch.Config;
     using BeldaLio.AdvancedNetworkSearch.Ftp;
-    using BeldaLio.AdvancedNetworkSearch.Logs;
     using BeldaLio.AdvancedNetworkSearch.MP3;
     using System;
     using System.Collections;
@@ -275,18 +274,18 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 Share share = shares[i];
                 if (share.IsFileSystem && (share.NetName.Length != 0))
                 {
-                    FolderFilterType type2 = FolderFilterType.All;
-                    // A name ending in '$' counts as an administrative share. The configured
-                    // folder filter flags must include Admin or All for the share to be scanned.
+                    FolderFilterType type2 = FolderFilterType.COMMON;
+                    // A name ending in '$' counts as a hidden share. The configured folder filter
+                    // flags must include HIDDEN (or COMMON for the others) for the share to be scanned.
                     if (share.NetName[share.NetName.Length - 1] == '$')
                     {
-                        type2 = FolderFilterType.Admin;
+                        type2 = FolderFilterType.HIDDEN;
                     }
                     else
                     {
-                        type2 = FolderFilterType.All;
+                        type2 = FolderFilterType.COMMON;
                     }
-                    if ((folderFilter & type2) != FolderFilterType.None)
+                    if ((folderFilter & type2) != 0)
                     {
                         Folder folder2 = new Folder(share.NetName);
                         // This is set before scanning, but SearchChildren overwrites it from the
@@ -335,12 +334,12 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
         /// <summary>
         /// The regex is matched against the lower-cased name. If the pattern is invalid, every file
-        /// is kept. The names WithoutList and OnlyForm are used the opposite way to how they read:
-        /// WithoutList keeps the matching names, and OnlyForm keeps the names that do not match.
+        /// is kept. InList keeps the matching names, and ExceptList keeps the names that do not
+        /// match.
         /// </summary>
         private bool FileFilterOK(string filename, FTPFilter Filter)
         {
-            if (Filter.FileFilter == FileFilterType.All)
+            if (Filter.FileFilter == FileFilterType.NoFilter)
             {
                 return true;
             }
@@ -355,11 +354,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 return true;
             }
-            if ((Filter.FileFilter == FileFilterType.WithoutList) && flag)
+            if ((Filter.FileFilter == FileFilterType.InList) && flag)
             {
                 return true;
             }
-            if ((Filter.FileFilter == FileFilterType.OnlyForm) && !flag)
+            if ((Filter.FileFilter == FileFilterType.ExceptList) && !flag)
             {
                 return true;
             }

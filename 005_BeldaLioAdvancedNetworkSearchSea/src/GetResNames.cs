@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using BeldaLio.NetworkSearchEngine.Logs;
 
 
 namespace BeldaLio.AdvancedNetworkSearch.SearchEngine

@@ -1,5 +1,4 @@
 using BeldaLio.AdvancedNetworkSearch.Config;
-using BeldaLio.AdvancedNetworkSearch.Logs;
 using System;
 using System.Threading;
 

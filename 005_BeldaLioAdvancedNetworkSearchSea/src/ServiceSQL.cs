@@ -4,7 +4,6 @@ using System.Data.SqlClient ;
 using System.Data.SqlTypes;
 using System.IO ;
 using System.Data ;
-using BeldaLio.AdvancedNetworkSearch.Logs;
 using BeldaLio.AdvancedNetworkSearch.Config ;
 using BeldaLio.AdvancedNetworkSearch.MP3 ;
 
@@ -42,12 +41,12 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
         static public bool CreateLog()
         {
-            return Logs.Logs.CreateLog();
+            return Logs.CreateLog();
         }
 
         static public void WriteLog(string str)
         {
-            Logs.Logs.WriteLog(str);
+            Logs.WriteLog(str);
         }
         #endregion
 
@@ -75,7 +74,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             DataTable temp = new DataTable();
             if (Configuration.SqlServerType == 
-                SQLServerType.SQL)
+                SQLServerType.MSSQL)
             {
                 string sql = "select * from " + hostTable;
                 sql += " where ";
@@ -95,7 +94,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                     "GetListToPing Error: " + ex.Message);
                 }
             }
@@ -125,7 +124,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                     "GetListToPing Error: " + ex.Message);
                 }
 
@@ -142,7 +141,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         static public void SetIsNotScanning()
         {
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = "update hostlist set IsScaning = '0' ; ";
 
@@ -156,7 +155,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                     "SetIsNotScanning Error: " + ex.Message);
                 }
                 
@@ -189,7 +188,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                     "SetIsNotScanning Error: " + ex.Message);
                 }
                 try
@@ -220,7 +219,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             }
  
             bool ok = false;
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 // The "IsScaning != '1'" condition turns this update into a test-and-set. Only one
                 // caller can flip the flag, and a second caller sees 0 rows updated and backs off.
@@ -253,7 +252,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetStartHostScan Up Error: " + ex.Message);
                 }
                 // On success the connection is left open on purpose, because the delete below
@@ -296,7 +295,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
                     ok = false;
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetStartHostScan Error: " + ex.Message);
                 }
                 finally
@@ -347,7 +346,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      }
                      catch (Exception ex)
                      {
-                         Logs.Logs.WriteLog(LogMode.file,
+                         Logs.WriteLog(LogMode.file,
                                          "SetStartHostScan Error: " + ex.Message);
                          ok = false;
                      }
@@ -384,7 +383,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      catch (Exception ex)
                      {
                          ok = false;
-                         Logs.Logs.WriteLog(LogMode.file,
+                         Logs.WriteLog(LogMode.file,
                                          "SetStartHostScan Error: " + ex.Message);
                      }
                      try
@@ -409,7 +408,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         {
             bool ok = false;
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
                 command.Connection =
@@ -455,7 +454,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 {
                     if (command.Transaction != null)
                         command.Transaction.Rollback();
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetEndHostScanShares Trans Error: " + ex.Message);
                     ok = false;
                 }
@@ -513,7 +512,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 {
                     if (command.Transaction != null)
                         command.Transaction.Rollback();
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetEndHostScanShares Trans Error: " + ex.Message);
                     ok = false;
                 }
@@ -547,7 +546,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             bool ok = true;
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
                 command.Connection =
@@ -583,7 +582,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetEndHostScanShares Error: " + ex.Message +
                                     "\n Cmd: " + sql);
                     ok = false;
@@ -626,7 +625,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetEndHostScanShares Error: " + ex.Message +
                                     "\n Cmd: " + sql);
                     ok = false;
@@ -718,7 +717,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "SetEndHostScanShares Error: " + ex.Message );
                                   
                     ok = false;
@@ -777,7 +776,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "SetEndHostScanShares Error: " + ex.Message 
                                           +"\n Cmd: " + sql);
                         ok = false;
@@ -814,7 +813,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "SetEndHostScanShares Error: " + ex.Message 
                                         + "\n Cmd: " + sql );
                         ok = false;
@@ -899,7 +898,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     catch (Exception ex)
                     {
                         ok = false;
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "SetEndHostScan Error: " + ex.Message
                                         + "\n" + sql );
                     }
@@ -991,7 +990,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
 
 
-                if (Configuration.SqlServerType == SQLServerType.SQL)
+                if (Configuration.SqlServerType == SQLServerType.MSSQL)
                 {
                     SqlCommand command = new System.Data.SqlClient.SqlCommand();
                     command.Connection = new System.Data.SqlClient.SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -1022,7 +1021,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file, "SaveSQLFiles Error:" + ex.Message + "\n" + names + "\n" + sizes);
+                        Logs.WriteLog(LogMode.file, "SaveSQLFiles Error:" + ex.Message + "\n" + names + "\n" + sizes);
 
                         ids = "";
                     }
@@ -1074,7 +1073,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.Logs.WriteLog(LogMode.file, "SaveSQLFiles Error: " + ex.Message);
+                            Logs.WriteLog(LogMode.file, "SaveSQLFiles Error: " + ex.Message);
                             ids = "";
 
                         }
@@ -1172,11 +1171,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     names.Length + Folders.folders[start].Name.Length < 4000
                     && sizes.Length + Folders.folders[start].Size.ToString().Length < 4000));
 
-                Logs.Logs.WriteLog(LogMode.trace, "SaveSQLFolders:" + names + "," + sizes);
+                Logs.WriteLog(LogMode.trace, "SaveSQLFolders:" + names + "," + sizes);
 
                 
 
-                 if (Configuration.SqlServerType == SQLServerType.SQL)
+                 if (Configuration.SqlServerType == SQLServerType.MSSQL)
                  {
                      SqlCommand command = new System.Data.SqlClient.SqlCommand();
                      command.Connection = new System.Data.SqlClient.SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -1207,7 +1206,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      }
                      catch (Exception ex)
                      {
-                         Logs.Logs.WriteLog(LogMode.file, "SaveSQLFolders Error:" + ex.Message);
+                         Logs.WriteLog(LogMode.file, "SaveSQLFolders Error:" + ex.Message);
 
                      }
                      try
@@ -1257,7 +1256,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                          }
                          catch (Exception ex)
                          {
-                             Logs.Logs.WriteLog(LogMode.file, "SaveSQLFolders Error: " + ex.Message);
+                             Logs.WriteLog(LogMode.file, "SaveSQLFolders Error: " + ex.Message);
                          }
                          try
                          {
@@ -1288,7 +1287,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         /// </summary>
         static public int SavePath(string Path )
         {
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new System.Data.SqlClient.SqlCommand();
                 command.Connection = new System.Data.SqlClient.SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -1306,7 +1305,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
+                    Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
                     PathID = -1;
                 }
                 try
@@ -1347,7 +1346,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
+                        Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
                         PathID = -1;
                     }
                     try
@@ -1442,7 +1441,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 return;
             }
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
                 command.Connection =
@@ -1460,7 +1459,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1490,7 +1489,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1519,7 +1518,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 return;
             }
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = "delete hostlist ";
 
@@ -1547,7 +1546,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "Error DeleteOldHost: " + ex.Message);
                 }
                 try
@@ -1584,7 +1583,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1609,7 +1608,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 szType = "Ftp";
 
             }
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = "select count(*) from "
                     +  szType + "shares where type = @type and IsActive = '1' ";
@@ -1629,7 +1628,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1667,7 +1666,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1694,7 +1693,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 szType = "Ftp";
 
             }
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = "select count(*) from " + szType + "shares ";
 
@@ -1718,7 +1717,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfExtension Error: " + ex.Message);
                     count = 0;
                 }
@@ -1759,7 +1758,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfExtension Error: " + ex.Message);
                     count = 0;
                 }
@@ -1779,7 +1778,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         /// </summary>
         static public int GetCountOfHosts()
         {
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = " select count(*) from hostlist "
                 + " where "
@@ -1799,7 +1798,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfHosts Error: " + ex.Message);
                     count = 0;
                 }
@@ -1835,7 +1834,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetCountOfHosts Error: " + ex.Message);
                     count = 0;
                 }
@@ -1862,7 +1861,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 szType = "FTP";
 
             }
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string sql = "select sum(" + szType + "size) from hostlist ; ";
 
@@ -1881,7 +1880,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetSumSizeOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1919,7 +1918,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetSumSizeOfShares Error: " + ex.Message + " ; "
                                     + sql + " ; " + res);
                     count = 0;
@@ -1964,7 +1963,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             MinutePing *= 60;
 
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlDataAdapter dataAdapter = new SqlDataAdapter();
                 dataAdapter.SelectCommand = new SqlCommand();
@@ -1985,7 +1984,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetHostsToSharesScan Error: " + ex.Message);
                 }
                 return mem;
@@ -2011,7 +2010,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "GetHostsToSharesScan Error: " + ex.Message);
                 }
                 return mem;
@@ -2034,8 +2033,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         /// </summary>
         static public bool UpdateHostInfo(HostInfo info)
         {
-            Logs.Logs.WriteLog(LogMode.trace, "UpdateHostInfo: " + info.IP + "  " + info.IsActive);
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            Logs.WriteLog(LogMode.trace, "UpdateHostInfo: " + info.IP + "  " + info.IsActive);
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
                 command.Connection = new System.Data.SqlClient.SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -2079,7 +2078,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "UpdateHostInfo Error: " + ex.Message);
                     res = 0;
                 }
@@ -2146,7 +2145,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "UpdateHostInfo Error:" + sql + " " + ex.Message);
                         res = 0;
 
@@ -2176,7 +2175,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         static public bool InsertHostInfo(HostInfo info)
         {
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
                 command.Connection = new System.Data.SqlClient.SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -2222,7 +2221,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "InsertHostInfo Error: " + ex.Message);
                         res = false;
                     }
@@ -2291,7 +2290,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.Logs.WriteLog(LogMode.file,
+                            Logs.WriteLog(LogMode.file,
                                             "InsertHostInfo Error:" + sql + " " + ex.Message);
                             res = false;
                         }
@@ -2327,7 +2326,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             int i;
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
 
 
@@ -2386,7 +2385,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "UpdatePingInfo Error: " + ex.Message);
                         // The connection is closed here because the method returns before the
                         // common close below.
@@ -2459,7 +2458,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "UpdatePingInfo Error: " + ex.Message);
                     }
                     try
@@ -2523,7 +2522,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.file,
                                         "UpdatePingInfo Error: " + ex.Message);
                     }
                     try
@@ -2628,7 +2627,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
 
 
-                if (Configuration.SqlServerType == SQLServerType.SQL)
+                if (Configuration.SqlServerType == SQLServerType.MSSQL)
                 {
                     SqlCommand command = new System.Data.SqlClient.SqlCommand();
                     command.CommandText = "AddMp3Files";
@@ -2656,7 +2655,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     catch (Exception ex)
                     {
 
-                        Logs.Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message);
+                        Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message);
                     }
                     try
                     {
@@ -2698,7 +2697,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message 
+                            Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message 
                                 + "\n\r" + names + "; "  
                                 + sizes  + "; "
                                 + nameids  + "; "
@@ -2764,7 +2763,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             int id = 0;
             bool error = false;
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlConnection connection =
                     new SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -2779,7 +2778,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "UpdateFullTextCatalog Error: " + ex.Message);
                     return;
                 }
@@ -2787,7 +2786,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
                 if (connection.State != ConnectionState.Open)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "UpdateFullTextCatalog Error: Can't connect to sql server");
                     return;
                 }
@@ -2848,7 +2847,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "UpdateFullTextCatalog Error: " + ex.Message);
                     error = true;
                 }
@@ -2917,7 +2916,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                             {
 
 
-                                Logs.Logs.WriteLog(LogMode.file,
+                                Logs.WriteLog(LogMode.file,
                                                 "UpdateFullTextCatalog Error: " + ex.Message);
                                 error = true;
                             }
@@ -2954,7 +2953,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         {
             DataTable res = new DataTable();
 
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = new SqlConnection(Configuration.ConnectionToDatabaseString);
@@ -2971,7 +2970,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
+                    Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
                 }
             }
             else
@@ -2993,7 +2992,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
+                    Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
                 }
             }
 
@@ -3010,7 +3009,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
               int id, string[] words, string str
               , ref bool added)
         {
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 string szWords = "";
 
@@ -3085,7 +3084,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         static public bool ShrinkDatabaseLog()
         {
             bool ok = true;
-            if (Configuration.SqlServerType == SQLServerType.SQL)
+            if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 String sql =
                  "BACKUP LOG [" + Configuration.DatabaseName + "] " +
@@ -3107,7 +3106,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.file,
                                     "Error ShrinkDatabaseLog: " + ex.Message);
                     ok = false;
                 }

@@ -1,5 +1,4 @@
 using BeldaLio.AdvancedNetworkSearch.Config;
-using Logs;
 
 namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 {

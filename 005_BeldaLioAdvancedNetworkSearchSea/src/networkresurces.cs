@@ -5,7 +5,6 @@ using System.Threading;
 
 using System.Net.Sockets;
 using BeldaLio.AdvancedNetworkSearch.Config;
-using BeldaLio.NetworkSearchEngine.Logs;
 
 namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 {

@@ -8,7 +8,7 @@ using System.Web.UI.HtmlControls;
 
 namespace BeldaLio.SearchPanel.Functions
 {
-    public enum SearchType { ALL = 0, SMB = 1, FTP = 2 }
+    public enum SearchType { ALL = 0, SMB = 1, FTP = 2, Null }
     public enum SearchConditionType { All = 0, Folders = 1, Files = 2 }
     public enum SQLServerType { MSSQL = 1, MySQL, Embedded};
 

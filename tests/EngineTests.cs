@@ -1,0 +1,147 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using BeldaLio.AdvancedNetworkSearch.Config;
+using BeldaLio.AdvancedNetworkSearch.Ftp;
+using BeldaLio.AdvancedNetworkSearch.MP3;
+using BeldaLio.AdvancedNetworkSearch.SearchEngine;
+using Xunit;
+
+namespace BeldaLio.Tests
+{
+    public class EngineTests
+    {
+        [Fact]
+        public void FtpSharesAreWalkedOverARealServer()
+        {
+            string dir = Helpers.NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "pub", "deep"));
+            File.WriteAllBytes(Path.Combine(dir, "root.txt"), new byte[10]);
+            File.WriteAllBytes(Path.Combine(dir, "pub", "a.bin"), new byte[300]);
+            File.WriteAllBytes(Path.Combine(dir, "pub", "deep", "b.bin"), new byte[20]);
+            Process ftp = Helpers.StartFtp(dir);
+            try
+            {
+                Folder root = Folder.GetFtpShares("127.0.0.1");
+                Assert.False(root.IsEmpty);
+                Assert.Equal(330, root.SizeWithSubDirectory);
+                Assert.Equal("root.txt", root.files.files[0].Name);
+                Folder pub = root.folders.folders[0];
+                Assert.Equal("pub", pub.Name);
+                Assert.Equal(300, pub.files.files[0].Size);
+                Assert.Equal("b.bin", pub.folders.folders[0].files.files[0].Name);
+                Assert.Equal(320, pub.SizeWithSubDirectory);
+            }
+            finally
+            {
+                ftp.Kill();
+                ftp.WaitForExit();
+            }
+            Assert.Null(Folder.GetFtpShares("127.0.0.1"));
+        }
+
+        [Fact]
+        public void FtpListingLinesAreParsedInBothForms()
+        {
+            FTPResponseParser p = FTPResponseParser.Parse("-rw-r--r--   1 owner    group        1234 Jan 02 10:00 a file.mp3");
+            Assert.Equal(ShareType.FILE, p.type);
+            Assert.Equal("a file.mp3", p.Name);
+            Assert.Equal(1234, p.Size);
+            p = FTPResponseParser.Parse("drwxr-xr-x 2 owner 4096 Mar  5  2019 music");
+            Assert.Equal(ShareType.DIRECTORY, p.type);
+            Assert.Equal("music", p.Name);
+            p = FTPResponseParser.Parse("01-02-20  10:00AM       <DIR>          Old Stuff");
+            Assert.Equal(ShareType.DIRECTORY, p.type);
+            Assert.Equal("Old Stuff", p.Name);
+            p = FTPResponseParser.Parse("01-02-20  10:00PM              77 readme.txt");
+            Assert.Equal(ShareType.FILE, p.type);
+            Assert.Equal(77, p.Size);
+            Assert.Equal(ShareType.UNKNOW, FTPResponseParser.Parse("total 12").type);
+            Assert.Equal(ShareType.UNKNOW, FTPResponseParser.Parse("drwxr-xr-x 2 o g 4096 Mar  5 10:00 ..").type);
+            Assert.Equal(ShareType.UNKNOW, FTPResponseParser.Parse("lrwxrwxrwx 1 o g 4 Mar  5 10:00 up -> ..").type);
+        }
+
+        [Fact]
+        public void SmbSharesAreReadThroughTheShareList()
+        {
+            string root = Helpers.NewFolder();
+            string host = Path.Combine(root, "127.0.0.1");
+            Directory.CreateDirectory(Path.Combine(host, "music", "rock"));
+            Directory.CreateDirectory(Path.Combine(host, "C$"));
+            Helpers.WriteTaggedMp3(Path.Combine(host, "music", "rock", "song.mp3"), "Song", "The Band", "Album", "1999");
+            File.WriteAllBytes(Path.Combine(host, "C$", "boot.ini"), new byte[5]);
+            Helpers.SetSetting("ShareRoot", root);
+
+            Folder server = Folder.GetShares("127.0.0.1", null);
+            Assert.Equal(2, (int)server.folders.Count);
+            Assert.Equal(1133, server.SizeWithSubDirectory);
+            Folder music = server.folders.folders[0].Name == "music" ? server.folders.folders[0] : server.folders.folders[1];
+            DFile song = music.folders.folders[0].files.files[0];
+            Assert.True(song.IsMp3);
+            Assert.Equal("The Band", song.mp3teg.Id3Artist);
+            Assert.Equal(1128, song.mp3teg.FileSize);
+
+            Assert.Null(Folder.GetShares("missing-host", null));
+        }
+
+        [Fact]
+        public void Id3v1TagIsReadUpdatedAndRemoved()
+        {
+            string file = Path.Combine(Helpers.NewFolder(), "t.mp3");
+            Helpers.WriteTaggedMp3(file, "Title", "Artist", "Album", "2001");
+            ID3v1 tag = new ID3v1(file, true);
+            Assert.True(tag.HasID3Tag);
+            Assert.Equal("Title", tag.Id3Title);
+            Assert.Equal("2001", tag.Id3Year);
+            Assert.Equal(7, tag.Id3TrackNumber);
+            Assert.Equal("Rock", tag.Id3GenreString);
+
+            tag.Id3Title = "A title much longer than thirty characters";
+            tag.Update();
+            Assert.Equal(1128, new FileInfo(file).Length);
+            Assert.Equal("A title much longer than thirt", new ID3v1(file, true).Id3Title);
+
+            tag.Remove();
+            Assert.Equal(1000, new FileInfo(file).Length);
+            Assert.False(new ID3v1(file, true).HasID3Tag);
+        }
+
+        [Fact]
+        public void SharesExceptionsAreWrittenAndParsedBack()
+        {
+            ArrayList list = new ArrayList();
+            list.Add(new SharesException("music"));
+            list.Add(new SharesException("old files"));
+            string text = SharesException.GenerateExceptions(list);
+            Assert.Equal("\"music\" [0]:\"old files\" [0]:", text);
+
+            ArrayList parsed = SharesException.ParseExceptions(text + "\"timed\" [5]:");
+            Assert.Equal(2, parsed.Count);
+            Assert.Equal("old files", ((SharesException)parsed[1]).Name);
+            Assert.True(((SharesException)parsed[1]).except);
+        }
+
+        [Fact]
+        public void NoRegistrationKeyPassesAndTheTrialRuns()
+        {
+            Assert.False(Configuration.RegisterKeyIsValid("AAAA-AAAA"));
+            Assert.False(Configuration.RegisterKeyIsValid("no key"));
+            Assert.InRange(Configuration.EndOfTrial, DateTime.Now, DateTime.Now.AddDays(30));
+        }
+
+        [Fact]
+        public void LogFileGetsTheMessagesOfTheConfiguredLevel()
+        {
+            Assert.True(Logs.CreateLog());
+            string file = Path.Combine(Path.GetDirectoryName(typeof(Logs).Assembly.Location), "log.txt");
+            string mark = Guid.NewGuid().ToString("N");
+            Logs.WriteLog(LogMode.file, "error " + mark);
+            Logs.WriteLog(LogMode.Debug, "debug " + mark);
+            string text = File.ReadAllText(file);
+            Assert.Contains("error " + mark, text);
+            Assert.DoesNotContain("debug " + mark, text);
+        }
+    }
+}
