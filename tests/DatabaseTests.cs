@@ -5,47 +5,12 @@ using System.Data;
 using System.IO;
 using BeldaLio.AdvancedNetworkSearch.Config;
 using BeldaLio.AdvancedNetworkSearch.SearchEngine;
-using BeldaLio.SearchPanel.Functions;
 using Xunit;
-using SearchType = BeldaLio.AdvancedNetworkSearch.Config.SearchType;
-using PanelType = BeldaLio.SearchPanel.Functions.SearchType;
 
 namespace BeldaLio.Tests
 {
     public class DatabaseTests
     {
-        /// <summary>A host as the NetBIOS scan stores it, with a share tree under the stand-in's root.</summary>
-        static int AddHost(string ip, string name)
-        {
-            Assert.True(Database.Created);
-            HostInfo host = new HostInfo(ip, name);
-            host.DnsName = name.ToLower();
-            host.Workgroup = "WORKGROUP";
-            host.User = "none";
-            host.IsActive = true;
-            Assert.True(ServiceSQL.InsertHostInfo(host));
-            return (int)Database.Query("select ID from hostlist where IP = @p0", ip).Rows[0][0];
-        }
-
-        /// <summary>One SMB scan of a host, the way SMBScan joins the calls.</summary>
-        static Folder ScanSmb(int hostID, string ip)
-        {
-            Assert.True(ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB));
-            Folder shares = Folder.GetShares(ip, null);
-            shares.UpdateSQL(hostID, SearchType.SMB);
-            Assert.True(ServiceSQL.SetEndHostScanShares(hostID, shares.SizeWithSubDirectory, SearchType.SMB));
-            return shares;
-        }
-
-        static void MakeTree(string ip)
-        {
-            string root = Helpers.NewFolder();
-            Directory.CreateDirectory(Path.Combine(root, ip, "music", "rock"));
-            Helpers.WriteTaggedMp3(Path.Combine(root, ip, "music", "rock", "Loud Song.mp3"), "Loud Song", "Noisy Band", "First", "1999");
-            File.WriteAllBytes(Path.Combine(root, ip, "music", "notes.txt"), new byte[50]);
-            Helpers.SetSetting("ShareRoot", root);
-        }
-
         [Fact]
         public void HostsAreInsertedPingedAndUpdated()
         {
@@ -54,7 +19,7 @@ namespace BeldaLio.Tests
             host.DnsName = "pc21";
             host.IsActive = true;
             Assert.False(ServiceSQL.UpdateHostInfo(host));
-            AddHost(ip, "PC21");
+            Database.AddHost(ip, "PC21");
             Assert.Contains(ip, Ips(ServiceSQL.GetListToPing()));
             Assert.Contains(ip, Ips(ServiceSQL.GetHostsToSharesScan(SearchType.SMB)));
             Assert.Contains(ip, Ips(ServiceSQL.GetHostsToSharesScan(SearchType.FTP)));
@@ -86,8 +51,8 @@ namespace BeldaLio.Tests
         public void AScanIsStagedThenCommittedAndARescanKeepsAddedTime()
         {
             string ip = "127.0.0.22";
-            MakeTree(ip);
-            int hostID = AddHost(ip, "PC22");
+            Database.MakeTree(ip);
+            int hostID = Database.AddHost(ip, "PC22");
             Assert.True(ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB));
             Assert.False(ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB));
             Folder shares = Folder.GetShares(ip, null);
@@ -107,7 +72,7 @@ namespace BeldaLio.Tests
 
             DateTime added = new DateTime(2020, 5, 1);
             Database.Execute("update shares set AddedTime = @p0 where hostid = @p1", added, hostID);
-            ScanSmb(hostID, ip);
+            Database.ScanSmb(hostID, ip);
             DataTable rows = Database.Query("select AddedTime from shares where hostid = @p0 and IsActive = 'T'", hostID);
             Assert.Equal(4, rows.Rows.Count);
             foreach (DataRow row in rows.Rows) Assert.Equal(added, row[0]);
@@ -121,7 +86,7 @@ namespace BeldaLio.Tests
         }
 
         [Fact]
-        public void StatisticsFullTextAndThePanelReadTheIndex()
+        public void StatisticsAndTheFullTextCatalogFollowTheIndex()
         {
             int hosts = ServiceSQL.GetCountOfHosts();
             int files = ServiceSQL.GetCountOfShares("2", SearchType.SMB);
@@ -130,9 +95,9 @@ namespace BeldaLio.Tests
             long size = ServiceSQL.GetSumSizeOfShares(SearchType.SMB);
 
             string ip = "127.0.0.23";
-            MakeTree(ip);
-            int hostID = AddHost(ip, "QUIET23");
-            ScanSmb(hostID, ip);
+            Database.MakeTree(ip);
+            int hostID = Database.AddHost(ip, "PC23");
+            Database.ScanSmb(hostID, ip);
             Assert.Equal(hosts + 1, ServiceSQL.GetCountOfHosts());
             Assert.Equal(files + 2, ServiceSQL.GetCountOfShares("2", SearchType.SMB));
             Assert.Equal(folders + 2, ServiceSQL.GetCountOfShares("1", SearchType.SMB));
@@ -141,46 +106,18 @@ namespace BeldaLio.Tests
 
             ServiceSQL.UpdateFullTextCatalog();
             ServiceSQL.UpdateFullTextCatalog();
-            QueryParams query = new QueryParams();
-            query.Query = "loud song";
-            query.CreateArray();
-            DataTable found = SqlRequest.GetIDs(query);
-            DataRow hit = null;
-            foreach (DataRow row in found.Rows) if (row["Name"].ToString() == "Loud Song.mp3" && row["HostID"].ToString() == hostID.ToString()) hit = row;
-            Assert.NotNull(hit);
-            Assert.Equal("/music/rock/", hit["Path"]);
-
-            Assert.True(Configure.CheckConnection());
-            Assert.Contains("Q", Column(Browser.GetLetters(), "Letters"));
-            Assert.Contains("quiet23", Column(Browser.GetByLetter("Q"), "DNSName"));
-            DataTable top = Browser.GetSharesByHostID(hostID.ToString(), PanelType.SMB);
-            Assert.Equal("music", top.Rows[0]["Name"]);
-            DataTable music = Browser.GetFolderByID(hostID.ToString(), top.Rows[0]["ChPathID"].ToString(), PanelType.SMB);
-            Assert.Equal(new[] { "notes.txt", "rock" }, Column(music, "Name"));
-            string rockID = music.Rows[1]["ChPathID"].ToString();
-            DataRow path = Browser.GetPaths(hostID.ToString(), rockID).Rows[0];
-            Assert.Equal("/music/rock/", path["path"]);
-            Assert.Equal("quiet23", path["dnsname"]);
-            string[] ids = path["idspath"].ToString().Split('/');
-            Assert.Equal(rockID, ids[2]);
-            Assert.Equal(top.Rows[0]["ChPathID"].ToString(), ids[1]);
-        }
-
-        static List<string> Column(DataTable table, string name)
-        {
-            List<string> values = new List<string>();
-            foreach (DataRow row in table.Rows) values.Add(row[name].ToString());
-            return values;
+            Assert.Equal(1, Count("select count(*) from list_words w, list_accordance a, sharesname n " +
+                "where w.word = 'loud' and a.word_id = w.word_id and n.ID = a.document_id and n.Name = 'Loud Song.mp3'"));
         }
 
         [Fact]
         public void OldSharesAndHostsWithoutSharesArePruned()
         {
             string ip = "127.0.0.24";
-            MakeTree(ip);
-            int kept = AddHost(ip, "PC24");
-            ScanSmb(kept, ip);
-            int gone = AddHost("127.0.0.25", "PC25");
+            Database.MakeTree(ip);
+            int kept = Database.AddHost(ip, "PC24");
+            Database.ScanSmb(kept, ip);
+            int gone = Database.AddHost("127.0.0.25", "PC25");
             Database.Execute("update hostlist set AddedTime = @p0, LastTimeActive = @p0 where ID in (@p1, @p2)", DateTime.Now.AddDays(-100), kept, gone);
 
             ServiceSQL.DeleteOldHost();
