@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")"
 need=""
-for p in mono-complete python3-pyftpdlib samba iproute2; do
+for p in mono-complete python3-pyftpdlib samba iproute2 gcc; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then

@@ -87,6 +87,35 @@ namespace BeldaLio.Tests
         }
 
         [Fact]
+        public void NetworkDetectionQueuesTheServersOfTheNetworkAndReturnsTheirRange()
+        {
+            string root = Helpers.NewFolder();
+            foreach (string server in new[] { "127.0.0.3", "127.0.0.1", "127.0.0.2" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, server, "share"));
+            }
+            Helpers.SetSetting("ShareRoot", root);
+            ArrayList stack = new ArrayList();
+            ArrayList queued = new ArrayList();
+            System.Threading.Thread consumer = new System.Threading.Thread(() =>
+            {
+                while (queued.Count < 3)
+                {
+                    lock (stack)
+                    {
+                        if (stack.Count > 0) { queued.Add(stack[0]); stack.RemoveAt(0); }
+                    }
+                }
+            });
+            consumer.Start();
+            ArrayList ranges = new NetworkResurces().GetResources(ref stack);
+            consumer.Join();
+            Assert.Equal(new ArrayList { "127.0.0.1-3" }, ranges);
+            queued.Sort();
+            Assert.Equal(new ArrayList { "127.0.0.1", "127.0.0.2", "127.0.0.3" }, queued);
+        }
+
+        [Fact]
         public void Id3v1TagIsReadUpdatedAndRemoved()
         {
             string file = Path.Combine(Helpers.NewFolder(), "t.mp3");

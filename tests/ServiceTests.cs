@@ -45,8 +45,20 @@ namespace BeldaLio.Tests
             return false;
         }
 
-        [Fact]
-        public void TheServiceIndexesANetworkOfRealServersAndStops()
+        /// <summary>
+        /// The hosts come from IPRange, or with AutoDetectIPs on from the network provider's
+        /// stand-in, whose servers are the folders of the share tree.
+        /// </summary>
+        static ArrayList Sorted(ArrayList list)
+        {
+            list.Sort();
+            return list;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheServiceIndexesANetworkOfRealServersAndStops(bool autoDetect)
         {
             Assert.True(Database.Created);
             string ftp = Helpers.NewFolder();
@@ -57,8 +69,10 @@ namespace BeldaLio.Tests
             Helpers.WriteTaggedMp3(Path.Combine(root, "127.0.0.1", "music", "tune.mp3"), "Tune", "Service Band", "Live", "2004");
             File.WriteAllBytes(Path.Combine(root, "10.237.0.2", "docs", "report.txt"), new byte[77]);
             Helpers.SetSetting("ShareRoot", root);
-            Configuration.AutoDetectIPs = false;
+            Configuration.AutoDetectIPs = autoDetect;
             Configuration.IPRange = new ArrayList { "127.0.0.1", "10.237.0.2" };
+            if (autoDetect) Configuration.IPRange = new ArrayList();
+            Database.Execute("delete from hostlist where IP in ('127.0.0.1', '10.237.0.2')");
             Configuration.LastTimeRemove = DateTime.Now.AddDays(-1);
             Database.Execute("insert into hostlist (IP, AddedTime, LastTimeActive) values ('127.0.0.99', @p0, @p0)", DateTime.Now.AddDays(-100));
 
@@ -84,6 +98,10 @@ namespace BeldaLio.Tests
                 Assert.True(WaitFor(() => Database.Query("select * from list_words w, list_accordance a, sharesname n " +
                     "where w.word = 'tune' and a.word_id = w.word_id and n.ID = a.document_id and n.Name = 'tune.mp3'").Rows.Count == 1, 150));
 
+                if (autoDetect) Assert.Equal(new ArrayList { "10.237.0.2", "127.0.0.1" }, Sorted(Configuration.IPRange));
+
+                Configuration.Statistica.MP3FilesCount = "0";
+                Configuration.Statistica.HostsCount = "0";
                 Configuration.LastTimeStatistic = DateTime.MinValue;
                 Assert.True(WaitFor(() => Configuration.Statistica.MP3FilesCount != "0" && Configuration.Statistica.MP3FilesCount != "", 30));
                 Assert.NotEqual("0", Configuration.Statistica.HostsCount);

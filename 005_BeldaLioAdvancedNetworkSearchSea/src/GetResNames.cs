@@ -326,7 +326,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
 						// Entries lie back to back at the start of the buffer. PtrToStructure
 						// copies their strings out before the next call reuses it.
-						int ptr = lpBuffer.ToInt32();
+						long ptr = lpBuffer.ToInt64();
 
 						for (int i=0; i<cEntries; i++)
 						{
@@ -405,7 +405,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 					else
 					{						
 
-						int ptr = lpBuffer.ToInt32();
+						long ptr = lpBuffer.ToInt64();
 
 						for (int i=0; i<cEntries; i++)
 						{
