@@ -39,7 +39,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void WriteLog(string str)
 		{
-			LockLogFile = true;
 			try
 			{
 				File.AppendAllText(logFile, System.DateTime.Now.ToString() + "  " + str + "\r\n");
@@ -47,7 +46,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			catch
 			{
 			}
-			LockLogFile = false;
 		}
 
 		public static void WriteLog(LogMode mode, object str)
