@@ -8,7 +8,10 @@ if ! dpkg -s firebird3.0-server >/dev/null 2>&1; then
 fi
 conf=/etc/firebird/3.0/firebird.conf
 grep -q '^RemoteServicePort = 30052' "$conf" || echo 'RemoteServicePort = 30052' >> "$conf"
-if ! pgrep -x firebird >/dev/null; then
+if ! (echo > /dev/tcp/127.0.0.1/30052) 2>/dev/null; then
+  # A server that the package started still listens on its old port: start ours instead.
+  pkill -x fbguard || true
+  pkill -x firebird && sleep 1 || true
   /usr/sbin/fbguard -daemon -forever
   for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/30052) 2>/dev/null && break; sleep 0.2; done
 fi
