@@ -71,6 +71,7 @@ int WNetOpenEnum(int scope, int type, int usage, NETRESOURCE *resource, void **h
     Enumeration *e = calloc(1, sizeof *e);
     char root[512], dir[1024];
     const char *name = resource ? resource->lpRemoteName : NULL;
+    int have_root = share_root(root, sizeof root);
     if (!name) {
         strcpy(e->names[e->count++], network);
         e->display = DISPLAY_NETWORK;
@@ -79,11 +80,11 @@ int WNetOpenEnum(int scope, int type, int usage, NETRESOURCE *resource, void **h
         strcpy(e->names[e->count++], workgroup);
         e->display = DISPLAY_DOMAIN;
         e->usage = USAGE_CONTAINER;
-    } else if (share_root(root, sizeof root) && strcmp(name, workgroup) == 0) {
+    } else if (have_root && strcmp(name, workgroup) == 0) {
         list_folders(e, root, "\\\\");
         e->display = DISPLAY_SERVER;
         e->usage = USAGE_CONTAINER;
-    } else if (share_root(root, sizeof root) && strncmp(name, "\\\\", 2) == 0) {
+    } else if (have_root && strncmp(name, "\\\\", 2) == 0) {
         snprintf(dir, sizeof dir, "%s/%s", root, name + 2);
         char prefix[300];
         snprintf(prefix, sizeof prefix, "%s\\", name);

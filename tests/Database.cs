@@ -62,13 +62,8 @@ namespace BeldaLio.Tests
         {
             using (FbConnection connection = new FbConnection(Configuration.ConnectionToDatabaseString))
             {
-                FbCommand command = new FbCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
                 DataTable table = new DataTable();
-                new FbDataAdapter(command).Fill(table);
+                new FbDataAdapter(Command(connection, sql, values)).Fill(table);
                 return table;
             }
         }
@@ -78,13 +73,18 @@ namespace BeldaLio.Tests
             using (FbConnection connection = new FbConnection(Configuration.ConnectionToDatabaseString))
             {
                 connection.Open();
-                FbCommand command = new FbCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
-                command.ExecuteNonQuery();
+                Command(connection, sql, values).ExecuteNonQuery();
             }
+        }
+
+        static FbCommand Command(FbConnection connection, string sql, object[] values)
+        {
+            FbCommand command = new FbCommand(sql, connection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue("@p" + i, values[i]);
+            }
+            return command;
         }
     }
 }

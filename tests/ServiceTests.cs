@@ -70,8 +70,7 @@ namespace BeldaLio.Tests
             File.WriteAllBytes(Path.Combine(root, "10.237.0.2", "docs", "report.txt"), new byte[77]);
             Helpers.SetSetting("ShareRoot", root);
             Configuration.AutoDetectIPs = autoDetect;
-            Configuration.IPRange = new ArrayList { "127.0.0.1", "10.237.0.2" };
-            if (autoDetect) Configuration.IPRange = new ArrayList();
+            Configuration.IPRange = autoDetect ? new ArrayList() : new ArrayList { "127.0.0.1", "10.237.0.2" };
             Database.Execute("delete from hostlist where IP in ('127.0.0.1', '10.237.0.2')");
             Configuration.LastTimeRemove = DateTime.Now.AddDays(-1);
             Database.Execute("insert into hostlist (IP, AddedTime, LastTimeActive) values ('127.0.0.99', @p0, @p0)", DateTime.Now.AddDays(-100));
