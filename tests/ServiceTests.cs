@@ -11,10 +11,12 @@ namespace BeldaLio.Tests
 {
     public class ServiceTests
     {
-        /// <summary>The service as mono-service runs it: OnStart, then OnStop.</summary>
+        /// <summary>The service as mono-service runs it: OnStart, OnPause and OnContinue, then OnStop.</summary>
         class Service : BeldaLio.SearchEngine.Service.SearchEngine
         {
             public void Start() { OnStart(new string[0]); }
+            public void Pause() { OnPause(); }
+            public void Continue() { OnContinue(); }
             public void Stop() { OnStop(); }
         }
 
@@ -101,7 +103,11 @@ namespace BeldaLio.Tests
 
                 Configuration.Statistica.MP3FilesCount = "0";
                 Configuration.Statistica.HostsCount = "0";
+                // Paused, the due statistics do not start; they start after continue.
+                service.Pause();
                 Configuration.LastTimeStatistic = DateTime.MinValue;
+                Assert.False(WaitFor(() => Configuration.Statistica.MP3FilesCount != "0", 5));
+                service.Continue();
                 Assert.True(WaitFor(() => Configuration.Statistica.MP3FilesCount != "0" && Configuration.Statistica.MP3FilesCount != "", 30));
                 Assert.NotEqual("0", Configuration.Statistica.HostsCount);
             }

@@ -34,6 +34,14 @@ namespace BeldaLio.SearchEngine.Service
         {
             search.HardStopSearch();
         }
+        protected override void OnPause()
+        {
+            search.PauseSearch();
+        }
+        protected override void OnContinue()
+        {
+            search.PauseSearch();
+        }
 
         #region Designer
 
@@ -59,6 +67,7 @@ namespace BeldaLio.SearchEngine.Service
         private void InitializeComponent()
         {
             ServiceName = "BeldaLio.SearchEngine";
+            CanPauseAndContinue = true;
         }
         #endregion
     }
