@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using BeldaLio.AdvancedNetworkSearch.Config;
 using BeldaLio.AdvancedNetworkSearch.Ftp;
 using BeldaLio.AdvancedNetworkSearch.MP3;
@@ -116,7 +118,7 @@ namespace BeldaLio.Tests
         }
 
         [Fact]
-        public void Id3v1TagIsReadUpdatedAndRemoved()
+        public void Id3TagsAreReadUpdatedAndRemoved()
         {
             string file = Path.Combine(Helpers.NewFolder(), "t.mp3");
             Helpers.WriteTaggedMp3(file, "Title", "Artist", "Album", "2001");
@@ -135,6 +137,18 @@ namespace BeldaLio.Tests
             tag.Remove();
             Assert.Equal(1000, new FileInfo(file).Length);
             Assert.False(new ID3v1(file, true).HasID3Tag);
+
+            // Without a trailing tag, the ID3v2.3 tag at the start is read: text frames of encoding 0,
+            // no padding, then MPEG frames.
+            List<byte> v2 = new List<byte>();
+            foreach (string frame in new[] { "TIT2Morning Tide", "TPE1Grey Gulls", "TALBHarbour", "TYER2004", "TCON(17)" })
+                v2.AddRange(Encoding.ASCII.GetBytes(frame.Insert(4, "\0\0\0" + (char)(frame.Length - 3) + "\0\0\0")));
+            v2.InsertRange(0, Encoding.ASCII.GetBytes("ID3\x03\0\0\0\0\0" + (char)v2.Count));
+            for (int i = 0; i < 100; i++) v2.AddRange(new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
+            File.WriteAllBytes(file, v2.ToArray());
+            tag = new ID3v1(file, true);
+            Assert.Equal(new[] { "Morning Tide", "Grey Gulls", "Harbour", "2004", "Rock" },
+                new[] { tag.Id3Title, tag.Id3Artist, tag.Id3Album, tag.Id3Year, tag.Id3GenreString });
         }
 
         [Fact]

@@ -546,7 +546,8 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 				int tagEnd = Convert.ToInt32(tagSize);
 
 				//Read ID3
-				for(int i=0;i<tagEnd && datasize >0 ;i=i+datasize)
+				// The read ends at the tag's end, padded or not, or at a zero-size frame (padding).
+				for(int i=0;i+10<tagEnd && datasize >0 ;i=i+datasize)
 				{
 					// Each pass skips the 10-byte frame header (4 id, 4 size, 2 flags); on the
 					// first pass this also skips the 10-byte file header.
@@ -561,7 +562,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 					id3				= new Byte[4];
 					fStream.Seek(i+4,SeekOrigin.Begin); //offset+tag+id+size
 					fStream.Read(id3,0,4);
-					datasize		=  Convert.ToInt32((id3[0] & 0xFF) << 24 | (id3[1] & 0xFF) << 16 | (id3[0] & 0xFF) << 8  | (id3[0] & 0xFF));
+					datasize		=  Convert.ToInt32((id3[0] & 0xFF) << 24 | (id3[1] & 0xFF) << 16 | (id3[2] & 0xFF) << 8  | (id3[3] & 0xFF));
 
 					// Frames larger than 1000 bytes stop the scan, so later frames such as the
 					// title or artist are not read if they come after one.
@@ -576,7 +577,8 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 					decoder.GetChars(id3, 0, id3.Length, CharArray, 0);
 
 					string str="";
-					for (int j=0;j<CharArray.Length;j++)
+					// The first byte of a frame's data is its text encoding, so the text starts after it.
+					for (int j=1;j<CharArray.Length;j++)
 					{
 						// Text stops at the first NUL, so any text after an embedded terminator is
 						// dropped.
