@@ -164,6 +164,17 @@ namespace BeldaLio.Tests
             Assert.Equal(2, parsed.Count);
             Assert.Equal("old files", ((SharesException)parsed[1]).Name);
             Assert.True(((SharesException)parsed[1]).except);
+
+            // Timed entries come back with their time; only an elapsed interval is due for a scan.
+            text = SharesException.GenerateExceptions(new ArrayList {
+                new SharesException("music", DateTime.Now.AddHours(-3), 60), new SharesException("docs", DateTime.Now, 600) });
+            parsed = SharesException.ParseTimeExceptions(text + "\"old\" [2001-01-01T10:00:00 5]:\"kept\" [0]:");
+            Assert.Equal(3, parsed.Count);
+            SharesException music = (SharesException)parsed[0], old = (SharesException)parsed[2];
+            Assert.Equal(new object[] { "music", 60, false, "docs", 600, "old", new DateTime(2001, 1, 1, 10, 0, 0), true },
+                new object[] { music.Name, music.Minutes, music.forScan, ((SharesException)parsed[1]).Name,
+                    ((SharesException)parsed[1]).Minutes, old.Name, old.Date, old.forScan });
+            Assert.InRange(music.Date, DateTime.Now.AddSeconds(-5), DateTime.Now);
         }
 
         [Fact]

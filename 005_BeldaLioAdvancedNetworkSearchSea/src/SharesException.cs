@@ -159,7 +159,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         public static ArrayList ParseTimeExceptions(string str)
         {
             ArrayList list = new ArrayList();
-            string[] strArray = str.Split(new char[] { ':' });
+            // Only the ':' after an entry's ']' ends it; the ISO time's own colons stay in the entry.
+            string[] strArray = System.Text.RegularExpressions.Regex.Split(str, @"(?<=\]):");
             for (int i = 0; i < strArray.Length; i++)
             {
                 strArray[i] = strArray[i].TrimStart(new char[] { ' ' });
