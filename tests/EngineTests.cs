@@ -139,11 +139,17 @@ namespace BeldaLio.Tests
             Assert.False(new ID3v1(file, true).HasID3Tag);
 
             // Without a trailing tag, the ID3v2.3 tag at the start is read: text frames of encoding 0,
-            // no padding, then MPEG frames.
+            // no padding, then MPEG frames. The tag's size, 502, is synchsafe 00 00 03 76.
             List<byte> v2 = new List<byte>();
-            foreach (string frame in new[] { "TIT2Morning Tide", "TPE1Grey Gulls", "TALBHarbour", "TYER2004", "TCON(17)" })
-                v2.AddRange(Encoding.ASCII.GetBytes(frame.Insert(4, "\0\0\0" + (char)(frame.Length - 3) + "\0\0\0")));
-            v2.InsertRange(0, Encoding.ASCII.GetBytes("ID3\x03\0\0\0\0\0" + (char)v2.Count));
+            foreach (string frame in new[] { "TENC" + new string('e', 399), "TIT2Morning Tide", "TPE1Grey Gulls", "TALBHarbour", "TYER2004", "TCON(17)" })
+            {
+                int size = frame.Length - 3;
+                v2.AddRange(Encoding.ASCII.GetBytes(frame.Substring(0, 4)));
+                v2.AddRange(new byte[] { 0, 0, (byte)(size >> 8), (byte)size, 0, 0, 0 });
+                v2.AddRange(Encoding.ASCII.GetBytes(frame.Substring(4)));
+            }
+            Assert.Equal(502, v2.Count);
+            v2.InsertRange(0, new byte[] { 0x49, 0x44, 0x33, 3, 0, 0, 0, 0, (byte)(v2.Count >> 7), (byte)(v2.Count & 0x7F) });
             for (int i = 0; i < 100; i++) v2.AddRange(new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
             File.WriteAllBytes(file, v2.ToArray());
             tag = new ID3v1(file, true);

@@ -542,7 +542,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 				m[0]		= ((id3[0] & 0x78) >>3)						   ; 
 
 				//tag 전체크기
-				ulong tagSize = (ulong)10 + (ulong)m[3] | ((ulong)m[2] <<8) | ((ulong)m[1] <<16) | ((ulong)m[0] <<24);
+				ulong tagSize = (ulong)10 + ((ulong)m[3] | ((ulong)m[2] <<8) | ((ulong)m[1] <<16) | ((ulong)m[0] <<24));
 				int tagEnd = Convert.ToInt32(tagSize);
 
 				//Read ID3
