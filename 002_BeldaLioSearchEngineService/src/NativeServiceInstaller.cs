@@ -78,6 +78,7 @@ namespace BeldaLio.SearchEngine.Service
 
             // The new service is started at once, with no arguments.
             int nResult = StartService(sv_handle, 0, null);
+            CloseServiceHandle(sv_handle);
             if (nResult == 0)
             {
                 CloseServiceHandle(sc_handle);
@@ -105,6 +106,7 @@ namespace BeldaLio.SearchEngine.Service
             }
 
             int nResult = DeleteService(svc_hndl);
+            CloseServiceHandle(svc_hndl);
 
             if (nResult == 0)
             {

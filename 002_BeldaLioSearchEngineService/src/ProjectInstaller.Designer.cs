@@ -58,7 +58,7 @@ namespace BeldaLio.SearchEngine.Service
         {
             int serverResult = IsSuppostedOS();
             if (serverResult < 0)
-                new Exception("Program don't support current OS.");
+                throw new Exception("Program don't support current OS.");
         }
 
         void ProjectInstaller_AfterRollback(object sender, InstallEventArgs e)
@@ -149,7 +149,9 @@ namespace BeldaLio.SearchEngine.Service
             string serverPath = almostAPath + @"\FBServer\bin\";
             try
             {
-                NativeServiceInstaller.InstallService(serverPath + "fbserver.exe -s", "FBServerForANetSearch",
+                // The executable's path is quoted, so a folder name with spaces cannot be read as
+                // another program followed by arguments.
+                NativeServiceInstaller.InstallService("\"" + serverPath + "fbserver.exe\" -s", "FBServerForANetSearch",
                                                       "FBServerForANetSearch");
             }
             catch (Exception ex)
