@@ -10,7 +10,7 @@ namespace BeldaLio.Tests
 {
     /// <summary>
     /// One Firebird database for the run, made by the engine's own CreateDatabase in a new folder;
-    /// the connection strings of both programs are built once per process, so all tests share it.
+    /// all tests share it.
     /// </summary>
     static class Database
     {

@@ -130,5 +130,23 @@ namespace BeldaLio.Tests
             ServiceSQL.DeleteOldHost();
             Assert.Equal(0, Count("select count(*) from hostlist where ID = @p0", kept));
         }
+
+        [Fact]
+        public void ADatabaseIsCreatedAtANameSetInTheSameProcess()
+        {
+            Assert.True(Database.Created);
+            string name = Path.Combine(Helpers.NewFolder(), "second.fdb");
+            Configuration.DatabaseName = name;
+            try
+            {
+                Assert.True(Configuration.CreateDatabase());
+                Assert.True(File.Exists(name));
+                Assert.True(Configuration.CheckDatabaseConnection());
+            }
+            finally
+            {
+                Configuration.DatabaseName = Database.Name;
+            }
+        }
     }
 }

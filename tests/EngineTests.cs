@@ -86,6 +86,22 @@ namespace BeldaLio.Tests
             Assert.Equal(1128, song.mp3teg.FileSize);
 
             Assert.Null(Folder.GetShares("missing-host", null));
+
+            // A file filter's pattern follows edits of its list.
+            SMBFilter filter = new SMBFilter();
+            filter.FileFilter = FileFilterType.ExceptList;
+            filter.List.Add("*.ini");
+            Configuration.SMBFilterConf = filter;
+            try
+            {
+                Assert.Equal(1128, Folder.GetShares("127.0.0.1", null).SizeWithSubDirectory);
+                Configuration.SMBFilterConf.List[0] = "*.txt";
+                Assert.Equal(1133, Folder.GetShares("127.0.0.1", null).SizeWithSubDirectory);
+            }
+            finally
+            {
+                Configuration.SMBFilterConf = new SMBFilter();
+            }
         }
 
         [Fact]

@@ -34,6 +34,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 if (_SMBFilterConf != null) return _SMBFilterConf;
                 SMBFilter filter = new SMBFilter();
                 RegistryKey key = GetKey;
+                if (key == null) return filter;
                 string str = (string)key.GetValue("SMBFilterConfFolder");
                 if (str == null)
                 {
@@ -87,6 +88,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     MemoryStream ms = new MemoryStream(list);
                     BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new ListBinder();
                     try
                     {
                         // A stored value that does not deserialize to an ArrayList gives an empty
@@ -137,6 +139,19 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
             }
         }
 
+        /// <summary>
+        /// The lists kept in the registry are ArrayLists of plain values; no other type is read
+        /// back from those bytes.
+        /// </summary>
+        private class ListBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(ArrayList).FullName) return typeof(ArrayList);
+                throw new System.Runtime.Serialization.SerializationException("Type not allowed: " + typeName);
+            }
+        }
+
         private static FTPFilter _FTPFilterConf = null;
 
         public static FTPFilter FTPFilterConf
@@ -146,6 +161,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 if (_FTPFilterConf != null) return _FTPFilterConf;
                 FTPFilter filter = new FTPFilter();
                 RegistryKey key = GetKey;
+                if (key == null) return filter;
                 string str;
 
                 str = (string)key.GetValue("FTPFilterConfFile");
@@ -180,6 +196,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     MemoryStream ms = new MemoryStream(list);
                     BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new ListBinder();
                     try
                     {
                         // Bad or foreign bytes fall back to an empty list rather than failing the
@@ -462,6 +479,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 // the cached type, so switching type also switches which registry values they use.
                 _sqlServerType = value;
                 sqlServerType = value;
+                _connectionToDatabaseString = "";
             }
         }
 
@@ -485,6 +503,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     SetKey("DatabaseServerHost", value);
                 }
+                _connectionToDatabaseString = "";
             }
         }
         /// <summary>
@@ -521,6 +540,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     SetKey("DatabaseUser", value);
                 }
+                _connectionToDatabaseString = "";
             }
         }
         public static string DatabaseUserByType(SQLServerType ServerType)
@@ -550,11 +570,12 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
             {
                 if (SqlServerType == SQLServerType.MSSQL)
                 {
-                    // Unlike the other setters, this writes through GetKey directly and leaves the
-                    // key open.
+                    // Unlike the other setters, this writes through GetKey directly.
                     RegistryKey key = GetKey;
                     key.SetValue("DatabaseUserPWD", value);
+                    key.Close();
                 }
+                _connectionToDatabaseString = "";
             }
         }
         public static string DatabaseUserPWDByType(SQLServerType ServerType)
@@ -600,6 +621,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     SetKey("DatabaseName", value);
                 }
+                _connectionToDatabaseString = "";
             }
         }
         public static string DatabaseNameByType(SQLServerType ServerType)
@@ -648,7 +670,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
             // GetManifestResourceStream returns null and the StreamReader constructor throws
             // outside the try.
             Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BeldaLio.AdvancedNetworkSearch.Config.CreatFBSQLDB.sql");
-            sqlScript = new StreamReader(stream).ReadToEnd();
+            using (StreamReader reader = new StreamReader(stream)) sqlScript = reader.ReadToEnd();
             FbConnection connection = new FbConnection();
             bool isError = false;
             try
@@ -665,11 +687,10 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 int endPos = 0;
                 while (true)
                 {
-                    // The script is cut at every occurrence of the two letters "GO", matched
-                    // case-sensitively anywhere in the text, not only on lines of their own. Each
-                    // piece before a "GO" runs as one command, and anything after the last "GO" is
-                    // never executed.
-                    endPos = test.IndexOf("GO", startPos);
+                    // The script is cut at each line that holds only the two letters "GO", matched
+                    // case-sensitively. Each piece before a "GO" runs as one command, and anything
+                    // after the last "GO" is never executed.
+                    endPos = IndexOfGo(test, startPos);
                     if (endPos < 0) break;
                     fbCommand.CommandText = test.Substring(startPos, endPos - startPos);
                     fbCommand.ExecuteNonQuery();
@@ -695,11 +716,21 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
             return !isError;
         }
 
+        /// <summary>
+        /// The position of the next separator, a line holding only "GO", at or after startPos; -1
+        /// when none is left.
+        /// </summary>
+        private static int IndexOfGo(string script, int startPos)
+        {
+            Match go = Regex.Match(script.Substring(startPos), @"^[ \t]*(GO)[ \t]*\r?$", RegexOptions.Multiline);
+            return go.Success ? startPos + go.Groups[1].Index : -1;
+        }
+
         private static bool CreateMsSQLDatabase()
         {
             string sqlScript;
             Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BeldaLio.AdvancedNetworkSearch.Config.CreatDB.sql");
-            sqlScript = new StreamReader(stream).ReadToEnd();
+            using (StreamReader reader = new StreamReader(stream)) sqlScript = reader.ReadToEnd();
             System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection();
             bool isError = false;
             try
@@ -725,7 +756,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     // This uses the same splitting rule as the Firebird script. The CREATE
                     // DATABASE and USE statements added in front each end with their own "GO", so
                     // they run as separate commands before the resource script.
-                    endPos = script.IndexOf("GO", startPos);
+                    endPos = IndexOfGo(script, startPos);
                     if (endPos < 0) break;
                     fbCommand.CommandText = script.Substring(startPos, endPos - startPos);
                     fbCommand.ExecuteNonQuery();
@@ -1257,6 +1288,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 RegistryKey key = GetKeyTimes;
                 if (key == null) return Times.LastTimeNetBios;
                 String str = (String)key.GetValue("LastTimeNetBios");
+                key.Close();
                 DateTime res = Times.LastTimeNetBios;
                 if (str != null)
                     try
@@ -1293,6 +1325,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 RegistryKey key = GetKeyTimes;
                 if (key == null) return Times.LastTimeNetBiosEnd;
                 String str = (String)key.GetValue("LastTimeNetBiosEnd");
+                key.Close();
                 if (str == null) return DateTime.MinValue;
                 try
                 {
@@ -1315,6 +1348,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 RegistryKey key = GetKeyTimes;
                 if (key == null) return Times.LastTimeStatistic;
                 String str = (String)key.GetValue("LastTimeStatistic");
+                key.Close();
                 if (str == null) return DateTime.MinValue;
                 try
                 {
@@ -1337,6 +1371,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 RegistryKey key = GetKeyTimes;
                 if (key == null) return Times.LastTimeRemove;
                 String str = (String)key.GetValue("LastTimeRemove");
+                key.Close();
                 // Unlike the other times, a missing value returns the in-memory time, which Times
                 // starts at process start. An unparsable value still gives MinValue.
                 if (str == null) return Times.LastTimeRemove;
@@ -1361,6 +1396,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 RegistryKey key = GetKeyTimes;
                 if (key == null) return Times.LastTimeUpdateCatalog;
                 String str = (String)key.GetValue("LastTimeUpdateCatalog");
+                key.Close();
                 if (str == null) return DateTime.MinValue;
                 try
                 {
@@ -1385,6 +1421,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 // missing or do not parse give 0.
                 if (key == null) return Times.LastFullTextID;
                 String str = (String)key.GetValue("LastFullTextID");
+                key.Close();
                 if (str == null) return 0;
                 try
                 {
@@ -1433,9 +1470,10 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
             }
             set
             {
-                // This writes straight to the key and does not close it, unlike SetKey.
+                // This writes straight to the key, unlike SetKey.
                 RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(registryPath);
                 key.SetValue("LogMode", value.ToString());
+                key.Close();
 
             }
         }
@@ -1471,9 +1509,8 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
         {
             get
             {
-                // The string is built once and cached for the life of the process. Later changes
-                // to the server type, host, user, password or name are not seen here until
-                // restart. ConnectionToServerString is not cached.
+                // The string is built once and cached until one of the settings that it is built
+                // from is set again. ConnectionToServerString is not cached.
                 if (_connectionToDatabaseString.Length > 0)
                     return _connectionToDatabaseString;
                 String cs = "";
@@ -1547,11 +1584,13 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                         WriteError("can't read iprange key:" + e.Message);
                         list = null;
                     }
+                    key.Close();
                 }
                 if (list != null)
                 {
                     MemoryStream ms = new MemoryStream(list);
                     BinaryFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new ListBinder();
                     ArrayList newList = new ArrayList();
                     // The list round-trips through BinaryFormatter, so writer and reader must use
                     // the same element types.
@@ -1577,6 +1616,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                 {
                     RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(registryPathIPRange);
                     key.SetValue("IPRange", ms.GetBuffer());
+                    key.Close();
                 }
                 catch (Exception e)
                 {
@@ -1840,6 +1880,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     RegistryKey key = GetKey;
                     if (key == null) return "";
                     string str = (string)key.GetValue("HostsCount");
+                    key.Close();
                     if (str != null) return str;
                     return "";
                 }
@@ -1852,6 +1893,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     RegistryKey key = GetKey;
                     if (key == null) return "";
                     string str = (string)key.GetValue("FilesCount");
+                    key.Close();
                     if (str != null) return str;
                     return "";
                 }
@@ -1864,6 +1906,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     RegistryKey key = GetKey;
                     if (key == null) return "";
                     string str = (string)key.GetValue("FoldersCount");
+                    key.Close();
                     if (str != null) return str;
                     return "";
                 }
@@ -1876,6 +1919,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     RegistryKey key = GetKey;
                     if (key == null) return "";
                     string str = (string)key.GetValue("TotalSize");
+                    key.Close();
                     if (str != null) return str;
                     return "";
                 }
@@ -1888,6 +1932,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
                     RegistryKey key = GetKey;
                     if (key == null) return "";
                     string str = (string)key.GetValue("MP3FilesCount");
+                    key.Close();
                     if (str != null) return str;
                     return "";
                 }

@@ -38,24 +38,29 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
 			FTPFilter pt = (FTPFilter) obj;
 
 			if (FileFilter != pt.FileFilter) return false;
-			// Equality ignores order: same type, same count, and every entry of this list found in
-			// the other.
+			// Equality ignores order: same type, same count, and each entry of this list matched
+			// by its own entry of the other, so repeated entries count.
 			if (List.Count != pt.List.Count) return false;
 
+			System.Collections.ArrayList rest = (System.Collections.ArrayList) pt.List.Clone();
 			foreach (string Str in List)
-				if (pt.List.IndexOf(Str) < 0) return false;
+			{
+				if (rest.IndexOf(Str) < 0) return false;
+				rest.Remove(Str);
+			}
 
 			return true;
 		}
 
 		private string _re = "";
+		private string _reList = null;
 		public string GetRE
 		{
 			get
 			{
-				// The pattern is cached on first read and never rebuilt, so edits to List
-				// afterwards are not reflected.
-				if (_re.Length > 0) return _re;
+				// The pattern is cached and rebuilt once the entries of List have changed.
+				string entries = String.Join("\n", List.ToArray());
+				if (_re.Length > 0 && entries == _reList) return _re;
 
 				// An empty List yields an empty string, which is also never cached.
 				string Ret = "";
@@ -72,6 +77,7 @@ namespace BeldaLio.AdvancedNetworkSearch.Config
 				// Lowercasing means matches only hold against lowercased names.
 				Ret = Ret.ToLower();
 				_re = Ret;
+				_reList = entries;
 				return Ret;
 			}
 		}
