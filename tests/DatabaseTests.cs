@@ -132,6 +132,57 @@ namespace BeldaLio.Tests
         }
 
         [Fact]
+        public void ACommitThatFailsEndsTheScanAsAFailure()
+        {
+            string ip = "127.0.0.26";
+            Database.MakeTree(ip);
+            int hostID = Database.AddHost(ip, "PC26");
+            Assert.True(ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB));
+            Folder.GetShares(ip, null).UpdateSQL(hostID, SearchType.SMB);
+            Database.Execute("create exception no_commit 'no commit'");
+            Database.Execute("create trigger no_commit for mp3tegs before update as begin exception no_commit; end");
+            try
+            {
+                Assert.False(ServiceSQL.SetEndHostScanShares(hostID, 1178, SearchType.SMB));
+            }
+            finally
+            {
+                Database.Execute("drop trigger no_commit");
+                Database.Execute("drop exception no_commit");
+            }
+        }
+
+        [Fact]
+        public void TheShareScannerLeavesOutExcludedSharesAndGoesOnAfterAHostThatFails()
+        {
+            string root = Helpers.NewFolder();
+            foreach (string host in new[] { "127.0.0.27", "127.0.0.28" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, host, "music"));
+                Directory.CreateDirectory(Path.Combine(root, host, "docs"));
+                File.WriteAllBytes(Path.Combine(root, host, "music", "a.txt"), new byte[10]);
+                File.WriteAllBytes(Path.Combine(root, host, "docs", "b.txt"), new byte[20]);
+            }
+            Helpers.SetSetting("ShareRoot", root);
+            int failing = Database.AddHost("127.0.0.27", "PC27");
+            int excepting = Database.AddHost("127.0.0.28", "PC28");
+            // The first host's list lacks its closing bracket, and it is due first.
+            Database.Execute("update hostlist set Exceptions = @p0, LastTimeScan = @p1 where ID = @p2", "\"music\" [0", new DateTime(1999, 1, 1), failing);
+            Database.Execute("update hostlist set Exceptions = @p0 where ID = @p1", "\"music\" [0]:", excepting);
+            SMBScan scanner = new SMBScan();
+            scanner.Start();
+            try
+            {
+                Assert.True(Helpers.WaitFor(() => Count("select \"SIZE\" from hostlist where ID = @p0", excepting) == 20, 60));
+            }
+            finally
+            {
+                scanner.KillHard();
+            }
+            Assert.Equal("F", Database.Query("select IsScaning from hostlist where ID = @p0", failing).Rows[0][0]);
+        }
+
+        [Fact]
         public void ADatabaseIsCreatedAtANameSetInTheSameProcess()
         {
             Assert.True(Database.Created);

@@ -3,6 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using BeldaLio.AdvancedNetworkSearch.Config;
@@ -182,7 +185,7 @@ namespace BeldaLio.Tests
             string text = SharesException.GenerateExceptions(list);
             Assert.Equal("\"music\" [0]:\"old files\" [0]:", text);
 
-            ArrayList parsed = SharesException.ParseExceptions(text + "\"timed\" [5]:");
+            ArrayList parsed = SharesException.ParseExceptions(text + "\"timed\" [5]:\"old\" [2001-01-01T10:00:00 5]:");
             Assert.Equal(2, parsed.Count);
             Assert.Equal("old files", ((SharesException)parsed[1]).Name);
             Assert.True(((SharesException)parsed[1]).except);
@@ -218,6 +221,35 @@ namespace BeldaLio.Tests
             string text = File.ReadAllText(file);
             Assert.Contains("error " + mark, text);
             Assert.DoesNotContain("debug " + mark, text);
+        }
+
+        [Fact]
+        public void NetBiosScanStoresTheMachineWorkgroupAndUserThatAHostReports()
+        {
+            Assert.True(Database.Created);
+            // A node status reply as a Windows host sends it: names of 15 characters padded with
+            // spaces, each followed by its type; the user's name has type 3.
+            byte[] reply = new byte[57 + 18 * 3];
+            reply[0] = 6;
+            reply[7] = 1;
+            string[] names = { "PC32", "OFFICE", "JOHN" };
+            for (int i = 0; i < 3; i++) Encoding.ASCII.GetBytes(names[i].PadRight(15)).CopyTo(reply, 57 + 18 * i);
+            reply[57 + 18 * 2 + 15] = 3;
+            using (UdpClient host = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.32"), 137)))
+            {
+                System.Threading.Thread answer = new System.Threading.Thread(() =>
+                {
+                    IPEndPoint from = null;
+                    host.Receive(ref from);
+                    host.Send(reply, reply.Length, from);
+                });
+                answer.Start();
+                CollecterInfo found = new CollecterInfo();
+                new ScanNet().ScanNetForInfo("127.0.0.32", ref found, false, true);
+                answer.Join();
+            }
+            Assert.Equal(new object[] { "PC32", "OFFICE", "JOHN", "T" },
+                Database.Query("select NetBiosName, Workgroup, UserName, IsActive from hostlist where IP = '127.0.0.32'").Rows[0].ItemArray);
         }
     }
 }

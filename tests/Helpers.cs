@@ -19,6 +19,15 @@ namespace BeldaLio.Tests
             return dir;
         }
 
+        public static bool WaitFor(Func<bool> done, int seconds)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(1000))
+            {
+                if (done()) return true;
+            }
+            return false;
+        }
+
         public static void SetSetting(string name, object value)
         {
             RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\BeldaLio\ANS_3");

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using BeldaLio.AdvancedNetworkSearch.Config;
+using BeldaLio.AdvancedNetworkSearch.SearchEngine;
 using Xunit;
 
 namespace BeldaLio.Tests
@@ -36,15 +36,6 @@ namespace BeldaLio.Tests
         {
             DataTable table = Database.Query("select * from hostlist where IP = @p0", ip);
             return table.Rows.Count == 0 ? null : table.Rows[0];
-        }
-
-        static bool WaitFor(Func<bool> done, int seconds)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(1000))
-            {
-                if (done()) return true;
-            }
-            return false;
         }
 
         /// <summary>
@@ -85,7 +76,7 @@ namespace BeldaLio.Tests
                 DateTime start = DateTime.Now;
                 service.Start();
                 // NetBIOS (nmbd) and ping (127.0.0.1) find the hosts, then the SMB and FTP threads index them.
-                Assert.True(WaitFor(() => Host("10.237.0.2") != null && (long)Host("10.237.0.2")["SIZE"] == 77
+                Assert.True(Helpers.WaitFor(() => Host("10.237.0.2") != null && (long)Host("10.237.0.2")["SIZE"] == 77
                     && Host("127.0.0.1") != null && (long)Host("127.0.0.1")["SIZE"] == 1128 && (long)Host("127.0.0.1")["FTPSIZE"] == 700, 120));
                 Assert.Equal("NBHOST", Host("10.237.0.2")["NetBiosName"]);
                 Assert.Equal("TESTGROUP", Host("10.237.0.2")["Workgroup"]);
@@ -95,8 +86,8 @@ namespace BeldaLio.Tests
                 Assert.Null(Host("127.0.0.99"));
 
                 // The ping round comes two minutes after the start; the full-text catalog every two minutes.
-                Assert.True(WaitFor(() => (DateTime)Host("127.0.0.1")["LastTimePing"] > start, 150));
-                Assert.True(WaitFor(() => Database.Query("select * from list_words w, list_accordance a, sharesname n " +
+                Assert.True(Helpers.WaitFor(() => (DateTime)Host("127.0.0.1")["LastTimePing"] > start, 150));
+                Assert.True(Helpers.WaitFor(() => Database.Query("select * from list_words w, list_accordance a, sharesname n " +
                     "where w.word = 'tune' and a.word_id = w.word_id and n.ID = a.document_id and n.Name = 'tune.mp3'").Rows.Count == 1, 150));
 
                 if (autoDetect) Assert.Equal(new ArrayList { "10.237.0.2", "127.0.0.1" }, Sorted(Configuration.IPRange));
@@ -106,9 +97,9 @@ namespace BeldaLio.Tests
                 // Paused, the due statistics do not start; they start after continue.
                 service.Pause();
                 Configuration.LastTimeStatistic = DateTime.MinValue;
-                Assert.False(WaitFor(() => Configuration.Statistica.MP3FilesCount != "0", 5));
+                Assert.False(Helpers.WaitFor(() => Configuration.Statistica.MP3FilesCount != "0", 5));
                 service.Continue();
-                Assert.True(WaitFor(() => Configuration.Statistica.MP3FilesCount != "0" && Configuration.Statistica.MP3FilesCount != "", 30));
+                Assert.True(Helpers.WaitFor(() => Configuration.Statistica.MP3FilesCount != "0" && Configuration.Statistica.MP3FilesCount != "", 30));
                 Assert.NotEqual("0", Configuration.Statistica.HostsCount);
             }
             finally
@@ -117,7 +108,36 @@ namespace BeldaLio.Tests
                 ftpServer.Kill();
                 NetBiosHost("down");
             }
-            Assert.True(WaitFor(() => File.ReadAllText(Path.Combine(Bin, "log.txt")).Contains("Network search engine stoped"), 10));
+            Assert.True(Helpers.WaitFor(() => File.ReadAllText(Path.Combine(Bin, "log.txt")).Contains("Network search engine stoped"), 10));
+        }
+
+        [Fact]
+        public void TheEngineRunsOneLoopAndStartsAnewAfterASoftStop()
+        {
+            Assert.True(Database.Created);
+            Configuration.AutoDetectIPs = false;
+            Configuration.IPRange = new ArrayList();
+            Search search = new Search();
+            try
+            {
+                search.StartSearch();
+                search.PauseSearch();
+                // A start while paused is ignored; continue resumes the one loop.
+                search.StartSearch();
+                Assert.Equal(SearchThreadState.Paused, search.Status);
+                search.PauseSearch();
+                search.SoftStopSearch();
+                Assert.True(Helpers.WaitFor(() => search.Status == SearchThreadState.Stoped, 30));
+                // A new start forgets the soft stop: pause and continue come back to Running.
+                search.StartSearch();
+                search.PauseSearch();
+                search.PauseSearch();
+                Assert.Equal(SearchThreadState.Running, search.Status);
+            }
+            finally
+            {
+                search.HardStopSearch();
+            }
         }
     }
 }

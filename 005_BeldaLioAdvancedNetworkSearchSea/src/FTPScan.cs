@@ -66,42 +66,52 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 // is already claimed is skipped.
                 if (ServiceSQL.SetStartHostScanShares(hostID, SearchType.FTP))
                 {
-                    this.IsScanning = true;
-                    this.IsScanning = false;
-                    this.ScaningHost = hostsToSharesScan.Rows[i]["IP"].ToString();
-                    string server = hostsToSharesScan.Rows[i]["IP"].ToString();
-                    Logs.WriteLog(LogMode.Warning, "(FTP) Starting scan " + server + "...");
-                    Folder ftpShares = Folder.GetFtpShares(server);
-                    if (ftpShares == null)
+                    try
                     {
-                        Logs.WriteLog(LogMode.Warning, "(FTP) " + server + " can't connect to host.");
-                        // -1 records a failed connection, as distinct from a real total size.
-                        ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.FTP);
-                    }
-                    else
-                    {
-                        if (ftpShares.IsEmpty)
+                        this.IsScanning = true;
+                        this.ScaningHost = hostsToSharesScan.Rows[i]["IP"].ToString();
+                        string server = hostsToSharesScan.Rows[i]["IP"].ToString();
+                        Logs.WriteLog(LogMode.Warning, "(FTP) Starting scan " + server + "...");
+                        Folder ftpShares = Folder.GetFtpShares(server);
+                        if (ftpShares == null)
                         {
-                            Logs.WriteLog(LogMode.Warning, "(FTP) " + server + " can't connect to host or has no shares.");
+                            Logs.WriteLog(LogMode.Warning, "(FTP) " + server + " can't connect to host.");
+                            // -1 records a failed connection, as distinct from a real total size.
+                            ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.FTP);
                         }
                         else
                         {
-                            this.IsSaving = true;
+                            if (ftpShares.IsEmpty)
+                            {
+                                Logs.WriteLog(LogMode.Warning, "(FTP) " + server + " can't connect to host or has no shares.");
+                            }
+                            else
+                            {
+                                this.IsSaving = true;
+                                this.IsScanning = false;
+                                Logs.WriteLog(LogMode.Warning, "(FTP) Scanning " + server + " done");
+                                Logs.WriteLog(LogMode.Warning, "(FTP) Indexing " + server);
+                                ftpShares.UpdateSQL(hostID, SearchType.FTP);
+                                Logs.WriteLog(LogMode.Warning, "(FTP) Indexing " + server + " done");
+                            }
+                            // A host that is empty but reachable still gets its scan end recorded,
+                            // with the size it measured.
+                            ServiceSQL.SetEndHostScanShares(hostID, ftpShares.SizeWithSubDirectory, SearchType.FTP);
+                            Logs.WriteLog(LogMode.Warning, "(FTP) Commit " + server + " done");
+                            this.ScaningHost = " ";
                             this.IsScanning = false;
-                            Logs.WriteLog(LogMode.Warning, "(FTP) Scanning " + server + " done");
-                            Logs.WriteLog(LogMode.Warning, "(FTP) Indexing " + server);
-                            ftpShares.UpdateSQL(hostID, SearchType.FTP);
-                            Logs.WriteLog(LogMode.Warning, "(FTP) Indexing " + server + " done");
+                            this.IsSaving = false;
+                            this.IsScanning = false;
+                            return true;
                         }
-                        // A host that is empty but reachable still gets its scan end recorded,
-                        // with the size it measured.
-                        ServiceSQL.SetEndHostScanShares(hostID, ftpShares.SizeWithSubDirectory, SearchType.FTP);
-                        Logs.WriteLog(LogMode.Warning, "(FTP) Commit " + server + " done");
-                        this.ScaningHost = " ";
-                        this.IsScanning = false;
+                    }
+                    catch (Exception exception)
+                    {
+                        // A host whose scan fails is released like an unreachable one, and the
+                        // scan goes on with the next host.
+                        Logs.WriteLog(LogMode.Error, "(FTP) " + this.ScaningHost + " " + exception.Message);
+                        ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.FTP);
                         this.IsSaving = false;
-                        this.IsScanning = false;
-                        return true;
                     }
                 }
             }

@@ -74,14 +74,14 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         /// <summary>
         /// Returns null when the connection fails or is refused. After a connect, a failure while
         /// walking the tree still returns the partly built tree, because the outer catch swallows
-        /// it.
+        /// it after closing the connection.
         /// </summary>
         public static Folder GetFtpShares(string server, string user, string password)
         {
             Folder folder = null;
+            FTPClient client = null;
             try
             {
-                FTPClient client;
                 try
                 {
                     client = new FTPClient();
@@ -105,6 +105,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             }
             catch
             {
+                if (client != null && client.IsConnected) client.Disconnect();
             }
             return folder;
         }
@@ -229,9 +230,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         }
 
         /// <summary>
-        /// The exceptionss argument is never read here. Returns null for a blank server or when
-        /// enumeration fails. With no shares it also returns null, so callers cannot tell this case
-        /// from a failure.
+        /// Shares named by a permanent entry of exceptionss (SharesException) are left out. Returns
+        /// null for a blank server or when enumeration fails. With no shares it also returns null,
+        /// so callers cannot tell this case from a failure.
         /// </summary>
         public static Folder GetShares(string server, ArrayList exceptionss)
         {
@@ -285,7 +286,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     {
                         type2 = FolderFilterType.COMMON;
                     }
-                    if ((folderFilter & type2) != 0)
+                    bool excepted = false;
+                    if (exceptionss != null)
+                        foreach (SharesException exception in exceptionss)
+                            if (exception.except && exception.Name == share.NetName) excepted = true;
+                    if ((folderFilter & type2) != 0 && !excepted)
                     {
                         Folder folder2 = new Folder(share.NetName);
                         // This is set before scanning, but SearchChildren overwrites it from the

@@ -280,6 +280,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			if (inside > 2) return;
 			int nResult;
 			IntPtr hEnum = new IntPtr();
+			IntPtr lpBuffer = IntPtr.Zero;
 			try{
 
 				nResult = WNetOpenEnum(RESOURCE_SCOPE.RESOURCE_GLOBALNET, RESOURCE_TYPE.RESOURCETYPE_ANY,  RESOURCE_USAGE.RESOURCEUSAGE_ALL, o, out hEnum);
@@ -292,7 +293,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 					Logs.WriteLog(LogMode.ERROR, "(Net) error wnetopen = " + nResult);
 					// Only for this result code is the extended error text fetched and logged;
 					// other codes log just the number.
-					if (nResult == 0x4C8)
+					if (nResult == 0x4B8)
 					{
 						err = new char[2048];
 						ok = new char[1024];
@@ -306,7 +307,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 				// One buffer is reused for every batch read from this handle.
 				int cbBuffer = 16384;
 				int cEntries;
-				IntPtr lpBuffer = Marshal.AllocHGlobal(cbBuffer);
+				lpBuffer = Marshal.AllocHGlobal(cbBuffer);
 				while (true)
 				{
 					// -1 asks for as many entries as fit in the buffer.
@@ -365,6 +366,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 				// An exception anywhere ends this container's enumeration and is only logged.
 				// Names added so far stay in list.
 				Logs.WriteLog(LogMode.TRACE, "(IPRanges) error!! " + e.Message);
+				if (lpBuffer != IntPtr.Zero) { Marshal.FreeHGlobal(lpBuffer); WNetCloseEnum(hEnum); }
 			}
 		}
 
@@ -377,6 +379,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			ArrayList list = new ArrayList();
 			int nResult;
 			IntPtr hEnum=new IntPtr();
+			IntPtr lpBuffer = IntPtr.Zero;
 			try{
 
 				nResult = WNetOpenEnum(RESOURCE_SCOPE.RESOURCE_GLOBALNET, RESOURCE_TYPE.RESOURCETYPE_ANY,  RESOURCE_USAGE.RESOURCEUSAGE_ALL, o, out hEnum);
@@ -389,7 +392,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
 				int cbBuffer = 16384;
 
-				IntPtr lpBuffer = Marshal.AllocHGlobal(cbBuffer);
+				lpBuffer = Marshal.AllocHGlobal(cbBuffer);
 				NETRESOURCE MyNet;
 
 				// At most three batches of top-level entries are read.
@@ -429,6 +432,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			catch(Exception e)
 			{
 				Console.WriteLine("error!! " + e.Message);
+				if (lpBuffer != IntPtr.Zero) { Marshal.FreeHGlobal(lpBuffer); WNetCloseEnum(hEnum); }
 			}
 			return list;
 		}		

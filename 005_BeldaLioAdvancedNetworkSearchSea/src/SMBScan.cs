@@ -1,5 +1,6 @@
 using BeldaLio.AdvancedNetworkSearch.Config;
 using System;
+using System.Collections;
 using System.Threading;
 
 namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
@@ -11,14 +12,14 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         }
 
         /// <summary>
-        /// Kill is cleared only after the thread has started. A stop requested in between is lost.
+        /// Kill is cleared before the thread starts, so a stop requested once it runs is kept.
         /// </summary>
         public override void Start()
         {
             Logs.WriteLog(LogMode.Warning, "(SMB) Start thread for search shares");
             this.thread = new Thread(new ThreadStart(this.GoScan));
-            this.thread.Start();
             this.Kill = false;
+            this.thread.Start();
         }
 
         /// <summary>
@@ -75,44 +76,53 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 // The database claim ensures that only one worker scans a given host.
                 if (ServiceSQL.SetStartHostScanShares(hostID, SearchType.SMB))
                 {
-                    this.IsScanning = true;
-                    this.IsScanning = false;
-                    this.ScaningHost = hostsToSharesScan.Rows[i]["IP"].ToString();
-                    string server = hostsToSharesScan.Rows[i]["IP"].ToString();
-                    // The exceptions value is read but never used. GetShares receives null
-                    // instead.
-                    hostsToSharesScan.Rows[i]["exceptions"].ToString();
-                    Logs.WriteLog(LogMode.Warning, "(SMB) Starting scan " + server + "...");
-                    Folder shares = Folder.GetShares(server, null);
-                    if (shares == null)
+                    try
                     {
-                        // -1 marks the host as unreachable, as distinct from a real total size.
-                        ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.SMB);
-                        Logs.WriteLog(LogMode.Warning, "(SMB) Can't connect to host " + server + ".");
-                    }
-                    else
-                    {
-                        if (shares.IsEmpty)
+                        this.IsScanning = true;
+                        this.ScaningHost = hostsToSharesScan.Rows[i]["IP"].ToString();
+                        string server = hostsToSharesScan.Rows[i]["IP"].ToString();
+                        // The host's permanent exclusions leave those shares out of the scan.
+                        ArrayList exceptions = SharesException.ParseExceptions(hostsToSharesScan.Rows[i]["exceptions"].ToString());
+                        Logs.WriteLog(LogMode.Warning, "(SMB) Starting scan " + server + "...");
+                        Folder shares = Folder.GetShares(server, exceptions);
+                        if (shares == null)
                         {
-                            Logs.WriteLog(LogMode.Warning, "(SMB) " + server + " can't connect to host or has no shares.");
+                            // -1 marks the host as unreachable, as distinct from a real total size.
+                            ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.SMB);
+                            Logs.WriteLog(LogMode.Warning, "(SMB) Can't connect to host " + server + ".");
                         }
                         else
                         {
-                            this.IsSaving = true;
+                            if (shares.IsEmpty)
+                            {
+                                Logs.WriteLog(LogMode.Warning, "(SMB) " + server + " can't connect to host or has no shares.");
+                            }
+                            else
+                            {
+                                this.IsSaving = true;
+                                this.IsScanning = false;
+                                Logs.WriteLog(LogMode.Warning, "(SMB) Scanning " + server + " done");
+                                Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server);
+                                shares.UpdateSQL(hostID, SearchType.SMB);
+                                Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server + " done");
+                            }
+                            // An empty result is still committed, with the size it measured.
+                            ServiceSQL.SetEndHostScanShares(hostID, shares.SizeWithSubDirectory, SearchType.SMB);
+                            Logs.WriteLog(LogMode.Warning, "(SMB) Commit " + server + " done");
+                            this.ScaningHost = " ";
                             this.IsScanning = false;
-                            Logs.WriteLog(LogMode.Warning, "(SMB) Scanning " + server + " done");
-                            Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server);
-                            shares.UpdateSQL(hostID, SearchType.SMB);
-                            Logs.WriteLog(LogMode.Warning, "(SMB) Indexing " + server + " done");
+                            this.IsSaving = false;
+                            this.IsScanning = false;
+                            return true;
                         }
-                        // An empty result is still committed, with the size it measured.
-                        ServiceSQL.SetEndHostScanShares(hostID, shares.SizeWithSubDirectory, SearchType.SMB);
-                        Logs.WriteLog(LogMode.Warning, "(SMB) Commit " + server + " done");
-                        this.ScaningHost = " ";
-                        this.IsScanning = false;
+                    }
+                    catch (Exception exception)
+                    {
+                        // A host whose scan fails is released like an unreachable one, and the
+                        // scan goes on with the next host.
+                        Logs.WriteLog(LogMode.Error, "(SMB) " + this.ScaningHost + " " + exception.Message);
+                        ServiceSQL.SetEndHostScanShares(hostID, -1L, SearchType.SMB);
                         this.IsSaving = false;
-                        this.IsScanning = false;
-                        return true;
                     }
                 }
             }

@@ -161,8 +161,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
         public void StartSearch()
         {
-            // A second start while running is ignored.
-            if (Status == SearchThreadState.Running)
+            // A start is ignored unless the engine is Stoped, so only one main loop runs.
+            if (Status != SearchThreadState.Stoped)
                 return;
 
             if (!Configuration.CheckDatabaseConnection())
@@ -192,8 +192,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 SearchServiceThread = new Thread(new ThreadStart(ProccesSearch));
 
                 // Status is set before the loop thread starts, because the loop exits as soon as
-                // it sees Stoped.
+                // it sees Stoped. A new start forgets an earlier soft stop.
                 Status = SearchThreadState.Running;
+                Wait = false;
 
                 SearchServiceThread.Start();
             }
@@ -486,8 +487,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 Logs.WriteLog(LogMode.Error, "(Stats) Statistic Error: " + exp.Message);
             }
-
-            StatisticThread = null;
+            finally
+            {
+                // Also after a hard stop's abort, so the next start runs statistics again.
+                StatisticThread = null;
+            }
         }
 
         private void ProccesFullTextCatalog()
@@ -500,8 +504,10 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 Logs.WriteLog(LogMode.Error, "(FullText) Error: " + exp.Message);
             }
-
-            UpdateFullTextCatalogThread = null;
+            finally
+            {
+                UpdateFullTextCatalogThread = null;
+            }
         }
         #endregion
 

@@ -658,7 +658,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
                     if ( ! CommitActiveShares(hostID ,"FtpShares"))
                     {
-                        return ok;
+                        return false;
                     }
                 }
                 if (Type == SearchType.SMB)
@@ -667,14 +667,14 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     {
                         if ( ! CommitActiveShares(hostID , "Shares"))
                         {
-                            return ok;
+                            return false;
                         }
                     }
                     if (Configuration.IndexMP3Tegs)
                     {
                         if ( ! CommitActiveShares(hostID ,"Mp3Tegs"))
                         {
-                            return ok;
+                            return false;
                         }
                     }
                 }
@@ -839,7 +839,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     {
                         if ( ! CommitActiveShares(hostID ,"FtpShares"))
                         {
-                            return ok;
+                            return false;
                         }
                     }
                     if (Type == SearchType.SMB)
@@ -848,14 +848,14 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         {
                             if ( !CommitActiveShares(hostID , "Shares"))
                             {
-                                return ok;
+                                return false;
                             }
                         }
                         if (Configuration.IndexMP3Tegs )
                         {
                             if( !  CommitActiveShares(hostID ,"Mp3Tegs"))
                             {
-                                return ok;
+                                return false;
                             }
                         }
                     }
@@ -1169,7 +1169,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 while (start < Folders.Count && (
                     names.Length + Folders.folders[start].Name.Length < 4000
-                    && sizes.Length + Folders.folders[start].Size.ToString().Length < 4000));
+                    && sizes.Length + Folders.folders[start].SizeWithSubDirectory.ToString().Length < 4000));
 
                 Logs.WriteLog(LogMode.trace, "SaveSQLFolders:" + names + "," + sizes);
 
@@ -2746,8 +2746,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             int TmpID = LastID;
             DataTable sourceData = getFullTextLostRows(ref   LastID);
 
-            // getFullTextLostRows advances LastID by the number of rows read. An unchanged value
-            // means nothing was read, whether the read returned no rows or failed.
+            // getFullTextLostRows moves LastID past the last id read. An unchanged value means
+            // nothing was read, whether the read returned no rows or failed.
             if (TmpID == LastID)
             {
                 return;
@@ -2945,9 +2945,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         }
 
         /// <summary>
-        /// Reads up to 2000 name rows with id ≥ LastID, ordered by id, and adds the row count to
-        /// LastID. This keeps the position in step only while ids run without gaps; a read error
-        /// leaves LastID unchanged.
+        /// Reads up to 2000 name rows with id ≥ LastID, ordered by id, and moves LastID past the
+        /// last id read; a read error leaves LastID unchanged.
         /// </summary>
         static DataTable getFullTextLostRows(ref int LastID)
         {
@@ -2965,7 +2964,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 try
                 {
                     da.Fill(res);
-                    LastID += res.Rows.Count;
+                    if (res.Rows.Count > 0) LastID = (int)res.Rows[res.Rows.Count - 1]["ID"] + 1;
                 }
                 catch (Exception ex)
                 {
@@ -2987,7 +2986,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 try
                 {
                     da.Fill(res);
-                    LastID += res.Rows.Count;
+                    if (res.Rows.Count > 0) LastID = (int)res.Rows[res.Rows.Count - 1]["ID"] + 1;
                 }
                 catch (Exception ex)
                 {

@@ -96,9 +96,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         public static ArrayList ParseExceptions(string str)
         {
             ArrayList list = new ArrayList();
-            // Splitting on ':' also cuts a name that contains ':'. The ISO timestamp's colons are
-            // cut the same way, which is another reason timed entries never reach this list.
-            string[] strArray = str.Split(new char[] { ':' });
+            // The list is cut at each ':' outside brackets, so a name that contains ':' is also
+            // cut, while a timed entry's ISO time stays whole and is then dropped.
+            string[] strArray = System.Text.RegularExpressions.Regex.Split(str, @":(?![^\[]*\])");
             for (int i = 0; i < strArray.Length; i++)
             {
                 strArray[i] = strArray[i].TrimStart(new char[] { ' ' });

@@ -107,9 +107,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 	/// </summary>
 		public void Clean()
 		{
-			// Count is not reset here, so it keeps the old total until the next add or remove.
 			list = new ArrayList();
 			listTypes = new ArrayList();
+			Count = 0;
 		}
 	}
 	/// <summary>
@@ -190,13 +190,15 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			try
 			{
 				// SetStop runs both before and after the abort, so the flags read as stopped even
-				// if Abort or Join throws and the catch swallows it.
+				// if Abort or Join throws and the catch swallows it. SetStop clears Paused, so it
+				// is read first.
+				bool paused = Paused;
 				SetStop();
 				if (thread!=null)
 				{
 					// A suspended thread has to be resumed before Abort can take effect, so the
 					// Join that follows does not hang.
-					if (Paused) thread.Resume();
+					if (paused) thread.Resume();
 					thread.Abort("thread was stoped by hard kill");
 					thread.Join();
 				}				
@@ -574,9 +576,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             for (int ff = workgroup.Length - 1; ff >= 0; ff--)
             {
-                // Cuts the workgroup after its last character above '0' (48), stripping the space
-                // and control padding of the 15-byte name.
-                if (workgroup[ff] > 48)
+                // Cuts the workgroup after its last character above the space, stripping the
+                // space and control padding of the 15-byte name.
+                if (workgroup[ff] > ' ')
                 {
                     workgroup = workgroup.Substring(0, ff + 1);
                     break;
@@ -591,9 +593,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             if (user != null)
                 for (int j = 0; j < user.Length; j++)
                 {
-                    // Any character below '0', including the space padding, turns the whole user
-                    // name into "none".
-                    if (user[j] < '0')
+                    // Any control character turns the whole user name into "none"; the space
+                    // padding is cut below.
+                    if (user[j] < ' ')
                     {
                         user = "none";
                         break;
@@ -602,6 +604,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             if (workgroup == null) workgroup = "none";
             if (user == null) user = "none";
+            user = user.Trim();
             Logs.WriteLog(LogMode.Verbose, "(INFO) get info done " + ip + " Res " + Result.ToString() + " host " + machine);
 
             #endregion
@@ -1147,7 +1150,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 										Logs.WriteLog (LogMode.Verbose, "(NetBios) GetHostEntry "+ip+" "+e1.Message);
 										ipentry = null;
 									}
-									string bufferDNSName = null;
+									// Without a reverse entry the address stands for the name.
+									string bufferDNSName = ip;
 									if (ipentry != null)
 										bufferDNSName = ipentry.HostName;
 									if (bufferDNSName != null)
@@ -1159,8 +1163,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 										Collecter.Add (hst);
 										rescount++;
 										// Marks the host as answered so the inactive-host record
-										// below is not added for it as well. A host that answers
-										// ping but has no DNS entry is still saved as inactive.
+										// below is not added for it as well.
 										sc.Result = true;
 									}
 								}
