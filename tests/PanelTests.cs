@@ -40,7 +40,7 @@ namespace BeldaLio.Tests
 
         static string PathID(string path)
         {
-            return Database.Query("select PathID from sharespath where Path = @p0", path).Rows[0][0].ToString();
+            return Database.Query("select min(PathID) from sharespath where Path = @p0", path).Rows[0][0].ToString();
         }
 
         [Fact]
@@ -53,6 +53,22 @@ namespace BeldaLio.Tests
             List<string> shown = Show(Lib.GenerateTable("./default.aspx?", query));
             Assert.Contains(@"file://ZEBRA31/music/rock/Loud Song.mp3 \\ZEBRA31\music\rock\Loud Song.mp3", shown);
             Assert.Contains("./browser.aspx?st=smb&comp=" + HostID + "&pid=" + PathID("/music/rock/") + " open in browser", shown);
+
+            // One word with an excluded word keeps the file kind's extensions (web.config's
+            // UserType-Documents, then UserType-Music): no document is loud, one song is.
+            query = new QueryParams();
+            query.Query = "loud -zzz";
+            query.Check();
+            query.CreateArray();
+            query.filter = new[] { "txt", "doc", "pdf", "odt" };
+            Assert.Equal(0, SqlRequest.GetIDs(query).Rows.Count);
+            query.filter = new[] { "mp3", "ogg", "flac", "wav" };
+            Assert.Equal(1, SqlRequest.GetIDs(query).Rows.Count);
+
+            // A query of symbols alone finds nothing.
+            query = new QueryParams();
+            query.Query = "\'\'\'";
+            Assert.DoesNotContain(Show(Lib.GenerateTable("./default.aspx?", query)), s => s.Contains("Error"));
         }
 
         [Fact]
@@ -68,6 +84,19 @@ namespace BeldaLio.Tests
             Assert.Contains(Browse + "st=smb&comp=" + HostID + "&pid=" + PathID("/music/rock/") + " |&nbsp;rock", folder);
             List<string> crumbs = Show(WebBrowser.GeneratePath(HostID.ToString(), PathID("/music/rock/"), SearchType.SMB, Browse));
             Assert.Contains(Browse + "st=smb&comp=" + HostID + "&pid=" + music + " music", crumbs);
+
+            // A path stored twice still lists the share and the folder.
+            Database.Execute("insert into sharespath (Path) values ('/music/')");
+            Database.Execute("insert into sharespath (Path) values ('/music/rock/')");
+            try
+            {
+                Assert.Contains(Show(WebBrowser.GenerateSharesByHost(HostID.ToString(), SearchType.SMB, Browse)), s => s.EndsWith(" |&nbsp;music"));
+                Assert.Contains(Show(WebBrowser.GenerateShares(HostID.ToString(), music, SearchType.SMB, Browse)), s => s.EndsWith(" |&nbsp;rock"));
+            }
+            finally
+            {
+                Database.Execute("delete from sharespath where PathID > @p0 and Path in ('/music/', '/music/rock/')", int.Parse(PathID("/music/rock/")));
+            }
         }
 
         [Fact]
@@ -79,6 +108,10 @@ namespace BeldaLio.Tests
             string shown = string.Join("\n", Show(Mp3lib.FindMp3Files(query)));
             Assert.Contains("Loud Song.mp3", shown);
             Assert.Contains("Noisy Band", shown);
+
+            query = new MP3QueryParams();
+            query.Query = "\'\'\'";
+            Assert.DoesNotContain(Show(Mp3lib.FindMp3Files(query)), s => s.Contains("Error"));
         }
 
         [Fact]

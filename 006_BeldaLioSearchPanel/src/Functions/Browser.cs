@@ -210,8 +210,7 @@ namespace BeldaLio.SearchPanel.Functions
                 dataAdapter.SelectCommand.Connection = new SqlConnection(Configure.ConnectionString);
 
                 // top 1 is there because the same path string may be stored more than once in
-                // sharespath. The Firebird branch has no row limit, so a duplicate path there
-                // makes the scalar subquery fail instead of picking a row.
+                // sharespath; the Firebird branch picks one row with first 1.
                 dataAdapter.SelectCommand.CommandText = "  select "+FTP+"shares.* , sharesname.name ,  "
                                                                     + " ( select top 1 pathid from sharespath as sp \n"
                                                                     + "where sp.path = ('/' + sharesname.name + '/' ) )  as ChPathID \n"
@@ -233,7 +232,7 @@ namespace BeldaLio.SearchPanel.Functions
                 // Firebird joins strings with || where T-SQL uses +. It stores IsActive as 'T'
                 // where MSSQL stores 1, which matches the 'T' check in Lib.GenerateTable.
                 string cmd = "  select " + FTP + "shares.* , SharesName.Name ,  "
-                                            + " ( select pathid from sharespath as sp \n"
+                                            + " ( select first 1 pathid from sharespath as sp \n"
                                             + "where sp.path = ('/' || sharesname.name || '/' ) )  as ChPathID \n"
                                             + " from " + FTP + "shares , sharespath , sharesname  where  "
                                             + FTP + "shares.hostid = @hostid  "
@@ -288,7 +287,7 @@ namespace BeldaLio.SearchPanel.Functions
                 dataAdapter.SelectCommand.Connection = new FbConnection(Configure.ConnectionString);
 
                 string cmd = "  select " + FTP + "shares.* , SharesName.Name ,  "
-                                            + " ( select  pathid from sharespath as sp \n"
+                                            + " ( select first 1 pathid from sharespath as sp \n"
                                             + "where sp.path = (sharespath.path || sharesname.name || '/' ) )  as ChPathID \n"
                                             + " from " + FTP + "shares , sharespath , sharesname  where  "
                                             + FTP + "shares.hostid = @hostid  "

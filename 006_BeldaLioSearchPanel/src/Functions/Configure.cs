@@ -92,10 +92,9 @@ namespace BeldaLio.SearchPanel.Functions
 		{
 			get
 			{
-				// CreateSubKey opens the key if it exists and creates it otherwise, so this needs
-				// write access to HKLM; any unknown or missing value falls back to Embedded.
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string PathToDB=(string)rk.GetValue("SQLServerType");
+				// The key is only read, so no write access to HKLM is needed; any unknown or
+				// missing value falls back to Embedded.
+				string PathToDB=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"SQLServerType",null);
 				if(PathToDB!=null)
 				{
 					if(PathToDB==SQLServerType.MSSQL.ToString()) 
@@ -169,8 +168,7 @@ namespace BeldaLio.SearchPanel.Functions
 				string str;
 				if(SqlServerType==SQLServerType.MSSQL)
 				{
-					RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-					str=(string)rk.GetValue("DatabaseServerHost");
+					str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"DatabaseServerHost",null);
 					if(str!=null)
 					{
 						return str;
@@ -195,8 +193,7 @@ namespace BeldaLio.SearchPanel.Functions
 				string str;
 				if(SqlServerType==SQLServerType.MSSQL)
 				{
-					RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-					str=(string)rk.GetValue("DatabaseUser");
+					str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"DatabaseUser",null);
 					if(str!=null)
 					{
 						return str;
@@ -221,8 +218,7 @@ namespace BeldaLio.SearchPanel.Functions
 				string str;
 				if(SqlServerType==SQLServerType.MSSQL)
 				{
-					RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-					str=(string)rk.GetValue("DatabaseUserPWD");
+					str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"DatabaseUserPWD",null);
 					if(str!=null)
 					{
 						return str;
@@ -246,8 +242,7 @@ namespace BeldaLio.SearchPanel.Functions
 			{
 				if(SqlServerType==SQLServerType.MSSQL)
 				{
-					RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-					string str=(string)rk.GetValue("DatabaseNameMSSQL");
+					string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"DatabaseNameMSSQL",null);
 					if(str!=null)
 					{
 						return str;
@@ -256,8 +251,7 @@ namespace BeldaLio.SearchPanel.Functions
 				}
 				else
 				{
-					RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-					string str=(string)rk.GetValue("DatabaseName");
+					string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"DatabaseName",null);
 					if(str!=null)
 					{
 						return str;

@@ -176,7 +176,7 @@ public class Lib
         {
             LiteralControl e = new LiteralControl();
             
-                e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 25px\">Sorry. We have found <string>NOTHING</strong>.</tr></td></table>";
+                e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 25px\">Sorry. We have found <strong>NOTHING</strong>.</td></tr></table>";
             
             return e;
         }
@@ -184,14 +184,14 @@ public class Lib
         public static LiteralControl Error(string str)
         {
             LiteralControl e = new LiteralControl();
-            e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 15px\">Error: " + str + " </tr></td></table>";
+            e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 15px\">Error: " + str + " </td></tr></table>";
             return e;
         }
 
         public static LiteralControl NoConnection()
         {
             LiteralControl e = new LiteralControl();
-            e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 25px\">Can not connect to SQL Server. Probably the database does not exist. </tr></td></table>";
+            e.Text = "<table border=\"0\" ><tr><td style=\"FONT-SIZE: 25px\">Can not connect to SQL Server. Probably the database does not exist. </td></tr></table>";
             return e;
         }
 

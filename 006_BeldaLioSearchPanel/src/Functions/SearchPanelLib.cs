@@ -327,7 +327,7 @@ namespace BeldaLio.SearchPanel.Functions
 				exclude=new string[0];
 				return;				
 			}			
-			string[] str=Query.Split(' ');
+			string[] str=Query.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
 			int countInclude=0;
 			int countExclude=0;
 			// The first pass only counts terms so the arrays can be sized exactly. A lone "-" or
@@ -986,7 +986,7 @@ namespace BeldaLio.SearchPanel.Functions
 					excludestr+=" ) ";
 					excludewherestr+= " t0.document_id = t"+j+".document_id ";					
 					stringsql=" select  distinct  tob.document_id as id from  ";
-					if (words.Length>1)
+					if (wherestr!="")
 					{						
 						stringsql+=" ( select  t0.document_id from "+select +" ";						
 						stringsql+=" where "+wherestr+" ) tob  ";

@@ -54,13 +54,12 @@ namespace BeldaLio.SearchPanel.MP3
 			}
 
 			
-			string[] arr=Query.Split(new char[]{' '});
+			string[] arr=Query.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
 			int s=0,e=0;
 			for(int i=0;i<arr.Length;i++)
 			{
 				// A lone + or - is ignored; the first pass only counts, so both arrays are sized
-				// exactly before filling. This assumes ClearSpaces leaves no empty words, since
-				// arr[i][0] would throw.
+				// exactly before filling. Empty words were dropped by the split.
 				if((arr[i][0]=='-' || arr[i][0]=='+') && arr[i].Length==1)
 				{
 				}

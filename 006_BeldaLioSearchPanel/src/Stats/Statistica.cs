@@ -24,10 +24,9 @@ namespace BeldaLio.SearchPanel.Stats
 		{
 			get 
 			{ 
-				// Each getter opens or creates the statistics key on every call; a missing value
-				// returns an empty string rather than null.
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string str=(string)rk.GetValue("HostsCount");
+				// Each getter reads the statistics key on every call; a missing value returns an
+				// empty string rather than null.
+				string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"HostsCount",null);
 				if(str!=null)
 				{
 					return str;
@@ -43,8 +42,7 @@ namespace BeldaLio.SearchPanel.Stats
 		{
 			get 
 			{ 
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string str=(string)rk.GetValue("FilesCount");
+				string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"FilesCount",null);
 				if(str!=null)
 				{
 					return str;
@@ -60,8 +58,7 @@ namespace BeldaLio.SearchPanel.Stats
 		{
 			get 
 			{ 
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string str=(string)rk.GetValue("FoldersCount");
+				string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"FoldersCount",null);
 				if(str!=null)
 				{
 					return str;
@@ -77,8 +74,7 @@ namespace BeldaLio.SearchPanel.Stats
 		{
 			get 
 			{
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string str=(string)rk.GetValue("TotalSize");
+				string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"TotalSize",null);
 				if(str!=null)
 				{
 					return str;
@@ -94,8 +90,7 @@ namespace BeldaLio.SearchPanel.Stats
 		{
 			get 
 			{ 
-				RegistryKey rk=Registry.LocalMachine.CreateSubKey(registryPath);
-				string str=(string)rk.GetValue("MP3FilesCount");
+				string str=(string)Registry.GetValue("HKEY_LOCAL_MACHINE\\"+registryPath,"MP3FilesCount",null);
 				if(str!=null)
 				{
 					return str;
