@@ -160,7 +160,7 @@ namespace BeldaLio.Tests
             // Without a trailing tag, the ID3v2.3 tag at the start is read: text frames of encoding 0,
             // no padding, then MPEG frames. The tag's size, 502, is synchsafe 00 00 03 76.
             List<byte> v2 = new List<byte>();
-            foreach (string frame in new[] { "TENC" + new string('e', 399), "TIT2Morning Tide", "TPE1Grey Gulls", "TALBHarbour", "TYER2004", "TCON(17)" })
+            foreach (string frame in new[] { "TRCK3/12", "TENC" + new string('e', 385), "TIT2Morning Tide", "TPE1Grey Gulls", "TALBHarbour", "TYER2004", "TCON(7)" })
             {
                 int size = frame.Length - 3;
                 v2.AddRange(Encoding.ASCII.GetBytes(frame.Substring(0, 4)));
@@ -172,8 +172,17 @@ namespace BeldaLio.Tests
             for (int i = 0; i < 100; i++) v2.AddRange(new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
             File.WriteAllBytes(file, v2.ToArray());
             tag = new ID3v1(file, true);
-            Assert.Equal(new[] { "Morning Tide", "Grey Gulls", "Harbour", "2004", "Rock" },
+            Assert.Equal(new[] { "Morning Tide", "Grey Gulls", "Harbour", "2004", "Hip-Hop" },
                 new[] { tag.Id3Title, tag.Id3Artist, tag.Id3Album, tag.Id3Year, tag.Id3GenreString });
+
+            // With no trailing tag, Update appends one after the audio, and the ID3v2 tag's
+            // removal cuts its 512 bytes from the start.
+            tag.Update();
+            byte[] updated = File.ReadAllBytes(file);
+            Assert.Equal(v2.ToArray(), updated.Take(v2.Count));
+            Assert.Equal("TAGMorning Tide", Encoding.ASCII.GetString(updated, v2.Count, 15));
+            new ID3v2(file, true).Remove();
+            Assert.Equal(updated.Skip(512), File.ReadAllBytes(file));
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 	{
 		//Инициализация всех данных класса
 		private	bool	_hasID3Tag			= false;	//Имеется ли ID3 Tag в файле
+		private	bool	_hasTrailer			= false;	//ID3v1: the file ends in a 128-byte tag
 		private byte	_id3TrackNumber		= 0;
 		private int		_fileSize			= 0;		//Размер файла
 		private int		_nameID				= 0;		//Индентификатор имени в таблице файлов
@@ -154,17 +155,18 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 		/// </summary>
 		public void Remove()
 		{				
-			// Nothing is removed unless a tag was seen by Read or written by Update.
-			if (!_hasID3Tag)			
+			// Nothing is removed unless a trailer was seen by Read or written by Update.
+			if (!_hasTrailer)			
 				return;
 
 			// The whole file minus the tag is held in memory and sent through one shared temp path
 			// before it replaces the original.
-			byte[] b = Tools.ReadMp3WithoutID3(_fullPathName,ID3Type.ID3v1);
+			byte[] b = Tools.ReadMp3WithoutID3(_fullPathName,ID3Type.ID3v1,(int)ID3Type.ID3v1);
 			Tools.WriteTemp(b);
 			File.Delete(_fullPathName); 
 			File.Move(Tools.TEMPPATH,_fullPathName);
 			_hasID3Tag = false;
+			_hasTrailer = false;
 			return;
 		}
 
@@ -174,10 +176,16 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 			FileStream fStream		= new FileStream(_fullPathName, FileMode.Open, FileAccess.Read);			
 			byte[] Buffer			= new byte[128];
 			// The older tag is the last 128 bytes of the file; a file shorter than that makes Seek
-			// throw.
-			fStream.Seek(-128, SeekOrigin.End);
-			fStream.Read(Buffer,0, 128);
-			fStream.Close();
+			// throw, after the file is closed.
+			try
+			{
+				fStream.Seek(-128, SeekOrigin.End);
+				fStream.Read(Buffer,0, 128);
+			}
+			finally
+			{
+				fStream.Close();
+			}
 			String TagBuffer		= System.Text.Encoding.Default.GetString(Buffer);
 
 			if(TagBuffer.Substring(0,3).ToUpper()=="TAG")
@@ -205,6 +213,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 			{
 				_hasID3Tag=false;
 			}
+			_hasTrailer = _hasID3Tag;
 			return;
 		}
 
@@ -253,9 +262,9 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 
 			// Write tag and close
 			FileStream  fStream		= new FileStream(_fullPathName, FileMode.Open);
-			// An existing tag is overwritten in place; otherwise the new 128 bytes are appended,
-			// so the file grows by 128.
-			if (_hasID3Tag)
+			// An existing trailer is overwritten in place; otherwise the new 128 bytes are
+			// appended, so the file grows by 128.
+			if (_hasTrailer)
 				fStream.Seek(-128, SeekOrigin.End);
 			else
 				fStream.Seek(0, SeekOrigin.End);
@@ -263,6 +272,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 			fStream.Write(id3TagBytes,0, 128);
 			fStream.Close();
 			_hasID3Tag = true;
+			_hasTrailer = true;
 		
 		}
 
@@ -289,11 +299,11 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 			fStream.Close();
 		}
 
-		public static byte[]  ReadMp3WithoutID3(string fileName,ID3Type id3Type)
+		public static byte[]  ReadMp3WithoutID3(string fileName,ID3Type id3Type,int tagSize)
 		{			
 			FileStream ReadStream   = new FileStream(fileName, FileMode.Open);
-			// The enum values double as byte counts: 128 are cut from the end, 256 from the start.
-			int ReadCount			= (int)id3Type;
+			// tagSize bytes are cut: from the end for ID3v1 (128), from the start for ID3v2.
+			int ReadCount			= tagSize;
 
 			int NumberOfBytes		= (int)(ReadStream.Length - ReadCount);
 			if (NumberOfBytes> Int32.MaxValue )
@@ -447,6 +457,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 		private	string		_id3Composer		= "";
 		private	string		_id3OrgArtist		= "";
 		private byte		_id3Genre			= 12;
+		private int			_tagSize			= 0;	//The whole tag with its header, in bytes
 
 		/// <summary>
 		/// Конструктор
@@ -495,7 +506,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 		{
 			if (!_hasID3Tag)
 				return;
-			byte[] b = Tools.ReadMp3WithoutID3(_fullPathName,ID3Type.ID3v2);
+			byte[] b = Tools.ReadMp3WithoutID3(_fullPathName,ID3Type.ID3v2,_tagSize);
 			Tools.WriteTemp(b);
 			File.Delete(_fullPathName); 
 			File.Move(Tools.TEMPPATH,_fullPathName);
@@ -544,6 +555,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 				//tag 전체크기
 				ulong tagSize = (ulong)10 + ((ulong)m[3] | ((ulong)m[2] <<8) | ((ulong)m[1] <<16) | ((ulong)m[0] <<24));
 				int tagEnd = Convert.ToInt32(tagSize);
+				_tagSize = tagEnd;
 
 				//Read ID3
 				// The read ends at the tag's end, padded or not, or at a zero-size frame (padding).
@@ -606,17 +618,17 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 							break;
 						case "TIT2" : _id3Title		 = str.Trim();
 							break;
-						// Convert.ToByte throws on a value such as "3/12" or on anything above
-						// 255, and that aborts the whole read.
-						case "TRCK" : _id3TrackNumber= Convert.ToByte(str.Trim());
+						// The number before '/' of "3/12"; a value that is no number gives 0.
+						case "TRCK" : Byte.TryParse(str.Trim().Split('/')[0], out _id3TrackNumber);
 							break;
 						case "TPE1" : _id3Artist	 = str.Trim();
 							break;
 						case "TALB" : _id3Album		 = str.Trim();
 							break;
-						// The genre is read as the two characters after the first, e.g. "(17)"
-						// gives 17; other layouts throw from Substring or Convert.ToByte.
-						case "TCON" : _id3Genre		 = Convert.ToByte(str.Trim().Substring(1,2));
+						// The code in brackets, e.g. "(17)", "(7)" or "(17)Rock", or a bare "17"; a
+						// genre given only by name keeps "Other".
+						case "TCON" : byte genre;
+							if (Byte.TryParse(str.Trim().TrimStart('(').Split(')')[0], out genre)) _id3Genre = genre;
 							break;
 					}
 				}
