@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.IO;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using BeldaLio.AdvancedNetworkSearch.SearchEngine;
@@ -54,16 +56,27 @@ namespace BeldaLio.Tests
             Assert.Contains(@"file://ZEBRA31/music/rock/Loud Song.mp3 \\ZEBRA31\music\rock\Loud Song.mp3", shown);
             Assert.Contains("./browser.aspx?st=smb&comp=" + HostID + "&pid=" + PathID("/music/rock/") + " open in browser", shown);
 
-            // One word with an excluded word keeps the file kind's extensions (web.config's
-            // UserType-Documents, then UserType-Music): no document is loud, one song is.
+            // One word with an excluded word keeps the file kind's extensions (as CreateArray takes
+            // them from web.config's UserType-Documents), so a document is found among more songs
+            // of that word than the 300 ids searched.
+            string dir = Path.Combine(Helpers.NewFolder(), "127.0.0.33", "quux");
+            Directory.CreateDirectory(dir);
+            for (int i = 0; i < 320; i++) File.WriteAllBytes(Path.Combine(dir, "quux " + i + ".ogg"), new byte[1]);
+            Helpers.SetSetting("ShareRoot", Path.GetDirectoryName(Path.GetDirectoryName(dir)));
+            int quux = Database.AddHost("127.0.0.33", "QUUX33");
+            Database.ScanSmb(quux, "127.0.0.33");
+            File.WriteAllBytes(Path.Combine(dir, "quux notes.txt"), new byte[1]);
+            Database.ScanSmb(quux, "127.0.0.33");
+            ServiceSQL.UpdateFullTextCatalog();
             query = new QueryParams();
-            query.Query = "loud -zzz";
+            query.Query = "quux -zzz";
             query.Check();
             query.CreateArray();
+            query.Filter = "Documents";
             query.filter = new[] { "txt", "doc", "pdf", "odt" };
-            Assert.Equal(0, SqlRequest.GetIDs(query).Rows.Count);
-            query.filter = new[] { "mp3", "ogg", "flac", "wav" };
-            Assert.Equal(1, SqlRequest.GetIDs(query).Rows.Count);
+            DataTable found = SqlRequest.GetIDs(query);
+            Assert.Equal(1, found.Rows.Count);
+            Assert.Equal("quux notes.txt", found.Rows[0][0]);
 
             // A query of symbols alone finds nothing.
             query = new QueryParams();
