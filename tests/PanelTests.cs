@@ -59,10 +59,11 @@ namespace BeldaLio.Tests
             // One word with an excluded word keeps the file kind's extensions (as CreateArray takes
             // them from web.config's UserType-Documents), so a document is found among more songs
             // of that word than the 300 ids searched.
-            string dir = Path.Combine(Helpers.NewFolder(), "127.0.0.33", "quux");
+            string root = Helpers.NewFolder();
+            string dir = Path.Combine(root, "127.0.0.33", "quux");
             Directory.CreateDirectory(dir);
             for (int i = 0; i < 320; i++) File.WriteAllBytes(Path.Combine(dir, "quux " + i + ".ogg"), new byte[1]);
-            Helpers.SetSetting("ShareRoot", Path.GetDirectoryName(Path.GetDirectoryName(dir)));
+            Helpers.SetSetting("ShareRoot", root);
             int quux = Database.AddHost("127.0.0.33", "QUUX33");
             Database.ScanSmb(quux, "127.0.0.33");
             File.WriteAllBytes(Path.Combine(dir, "quux notes.txt"), new byte[1]);
