@@ -145,16 +145,16 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 list = client.SafeDir();
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Logs.WriteLog(LogMode.Error, string.Concat(new object[] { "(FTP) Can't list '", foldername, "'. Connected '", client.IsConnected, "'.", exception2.Message }));
+                Logs.WriteLog(LogMode.Error, "(FTP) Can't list '" + foldername + "'. Connected '" + client.IsConnected + "'." + exception.Message);
                 return false;
             }
-            int num = 0;
-            int num2 = 0;
+            int fileCount = 0;
+            int folderCount = 0;
             // The counts of files and folders are taken before filtering, so the collections are
             // sized for every entry even when the filter drops some.
-            ArrayList list2 = new ArrayList(list.Count);
+            ArrayList entries = new ArrayList(list.Count);
             Logs.WriteLog(LogMode.Good, "(FTP) Got " + list.Count + " strings");
             for (int i = 0; i < list.Count; i++)
             {
@@ -163,18 +163,18 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 FTPResponseParser parser = FTPResponseParser.Parse(str);
                 if (parser.type != ShareType.UNKNOW)
                 {
-                    list2.Add(parser);
+                    entries.Add(parser);
                     if (parser.type == ShareType.DIRECTORY)
                     {
-                        num2++;
+                        folderCount++;
                     }
                     if (parser.type == ShareType.FILE)
                     {
-                        num++;
+                        fileCount++;
                     }
                 }
             }
-            if ((num == 0) && (num2 == 0))
+            if ((fileCount == 0) && (folderCount == 0))
             {
                 this.IsEmpty = true;
             }
@@ -183,16 +183,16 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 this.IsEmpty = false;
                 // The files collection is created even when the filter rejects every file, so
                 // IsFiles can be true with Count 0, and SaveSQLTree will still save a path for it.
-                if (num != 0)
+                if (fileCount != 0)
                 {
-                    this.CreateCollecterFiles(num);
-                    for (int j = 0; j < list2.Count; j++)
+                    this.CreateCollecterFiles(fileCount);
+                    for (int j = 0; j < entries.Count; j++)
                     {
-                        FTPResponseParser parser2 = (FTPResponseParser) list2[j];
-                        if ((parser2.type == ShareType.FILE) && this.FileFilterOK(parser2.Name, Configuration.FTPFilterConf))
+                        FTPResponseParser entry = (FTPResponseParser) entries[j];
+                        if ((entry.type == ShareType.FILE) && this.FileFilterOK(entry.Name, Configuration.FTPFilterConf))
                         {
-                            DFile item = new DFile(parser2.Name);
-                            item.Size = parser2.Size;
+                            DFile item = new DFile(entry.Name);
+                            item.Size = entry.Size;
                             this.files.Add(item);
                             this.Size += item.Size;
                         }
@@ -201,23 +201,23 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 // This must run after the file loop and before the recursion, so the subfolder
                 // sizes add onto this level's file total.
                 this.SizeWithSubDirectory = this.Size;
-                if (num2 != 0)
+                if (folderCount != 0)
                 {
-                    this.CreateCollecterFolders(num2);
-                    for (int k = 0; k < list2.Count; k++)
+                    this.CreateCollecterFolders(folderCount);
+                    for (int k = 0; k < entries.Count; k++)
                     {
-                        FTPResponseParser parser3 = (FTPResponseParser) list2[k];
-                        if (parser3.type == ShareType.DIRECTORY)
+                        FTPResponseParser entry = (FTPResponseParser) entries[k];
+                        if (entry.type == ShareType.DIRECTORY)
                         {
-                            Folder folder = new Folder(parser3.Name);
+                            Folder folder = new Folder(entry.Name);
                             // The child path is built as parent + name + "/". With "/" as the
                             // root, a folder "pub" becomes "/pub/".
-                            bool flag = folder.SearchFtpChildren(ref client, foldername + folder.Name + "/");
+                            bool connected = folder.SearchFtpChildren(ref client, foldername + folder.Name + "/");
                             this.SizeWithSubDirectory += folder.SizeWithSubDirectory;
                             this.folders.Add(folder);
-                            // The child is added before the flag is checked, so a partly scanned
+                            // The child is added before its result is checked, so a partly scanned
                             // subtree is kept and counted in the sizes.
-                            if (!flag)
+                            if (!connected)
                             {
                                 return false;
                             }
@@ -275,28 +275,28 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 Share share = shares[i];
                 if (share.IsFileSystem && (share.NetName.Length != 0))
                 {
-                    FolderFilterType type2 = FolderFilterType.COMMON;
+                    FolderFilterType shareType = FolderFilterType.COMMON;
                     // A name ending in '$' counts as a hidden share. The configured folder filter
                     // flags must include HIDDEN (or COMMON for the others) for the share to be scanned.
                     if (share.NetName[share.NetName.Length - 1] == '$')
                     {
-                        type2 = FolderFilterType.HIDDEN;
+                        shareType = FolderFilterType.HIDDEN;
                     }
                     else
                     {
-                        type2 = FolderFilterType.COMMON;
+                        shareType = FolderFilterType.COMMON;
                     }
                     bool excepted = false;
                     if (exceptionss != null)
                         foreach (SharesException exception in exceptionss)
                             if (exception.except && exception.Name == share.NetName) excepted = true;
-                    if ((folderFilter & type2) != 0 && !excepted)
+                    if ((folderFilter & shareType) != 0 && !excepted)
                     {
-                        Folder folder2 = new Folder(share.NetName);
+                        Folder shareFolder = new Folder(share.NetName);
                         // This is set before scanning, but SearchChildren overwrites it from the
                         // real contents of the share root.
-                        folder2.IsEmpty = false;
-                        Logs.WriteLog(LogMode.Info, "(SMB) ShareName = " + folder2.Name);
+                        shareFolder.IsEmpty = false;
+                        Logs.WriteLog(LogMode.Info, "(SMB) ShareName = " + shareFolder.Name);
                         try
                         {
                             DirectoryInfo root = share.Root;
@@ -304,10 +304,10 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                             {
                                 continue;
                             }
-                            folder2.SearchChildren(root.GetDirectories(), root.GetFiles());
+                            shareFolder.SearchChildren(root.GetDirectories(), root.GetFiles());
                             // The share is added only after its whole subtree is scanned. When an
                             // exception is thrown, the share is left out completely.
-                            folder.folders.Add(folder2);
+                            folder.folders.Add(shareFolder);
                             folder.IsEmpty = false;
                             Thread.Sleep(2);
                         }
@@ -348,22 +348,22 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 return true;
             }
-            string getRE = Filter.GetRE;
+            string pattern = Filter.GetRE;
             filename = filename.ToLower();
-            bool flag = false;
+            bool matches = false;
             try
             {
-                flag = Regex.IsMatch(filename, getRE);
+                matches = Regex.IsMatch(filename, pattern);
             }
             catch
             {
                 return true;
             }
-            if ((Filter.FileFilter == FileFilterType.InList) && flag)
+            if ((Filter.FileFilter == FileFilterType.InList) && matches)
             {
                 return true;
             }
-            if ((Filter.FileFilter == FileFilterType.ExceptList) && !flag)
+            if ((Filter.FileFilter == FileFilterType.ExceptList) && !matches)
             {
                 return true;
             }
@@ -572,17 +572,17 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 str = str.Substring(0, index) + str.Substring(index + 1);
             }
-            string[] strArray = str.Split(new char[] { ' ' });
-            string str2 = null;
-            for (int i = 0; i < strArray.Length; i++)
+            string[] words = str.Split(' ');
+            string query = null;
+            for (int i = 0; i < words.Length; i++)
             {
-                str2 = str2 + "\"" + strArray[i] + "\" ";
-                if (i != (strArray.Length - 1))
+                query = query + "\"" + words[i] + "\" ";
+                if (i != (words.Length - 1))
                 {
-                    str2 = str2 + " and ";
+                    query = query + " and ";
                 }
             }
-            return str2;
+            return query;
         }
 
         /// <summary>
