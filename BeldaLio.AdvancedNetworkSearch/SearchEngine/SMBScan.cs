@@ -34,11 +34,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 {
                     if (this.ScanningProc())
                     {
-                        Thread.Sleep(0xbb8);
+                        Thread.Sleep(3000);
                     }
                     else
                     {
-                        Thread.Sleep(0x7530);
+                        Thread.Sleep(30000);
                     }
                     this.ScaningHost = " ";
                 }
@@ -49,9 +49,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 Logs.WriteLog(LogMode.Error, "(SMB) " + exception.Message);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Logs.WriteLog(LogMode.Error, "(SMB) " + exception2.Message);
+                Logs.WriteLog(LogMode.Error, "(SMB) " + exception.Message);
             }
             this.SetStop();
         }
@@ -153,8 +153,8 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 span = TimeSpan.FromDays(3.0);
             }
-            DateTime time2 = time.AddMinutes(span.TotalMinutes);
-            return (time2 <= DateTime.Now);
+            DateTime due = time.AddMinutes(span.TotalMinutes);
+            return (due <= DateTime.Now);
         }
 
         public void StopScan()
