@@ -40,7 +40,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 str = "\"" + this.Name + "\" [0]";
                 return str;
             }
-            str = string.Concat(new object[] { "\"", this.Name, "\" [", this.Date.ToString("s"), " ", this.Minutes, "]" });
+            str = "\"" + this.Name + "\" [" + this.Date.ToString("s") + " " + this.Minutes + "]";
             return str;
         }
 
@@ -56,7 +56,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 str = "\"" + this.Name + "\" [0]";
                 return str;
             }
-            str = string.Concat(new object[] { "\"", this.Name, "\" [", DateTime.Now.ToString("s"), " ", this.Minutes, "]" });
+            str = "\"" + this.Name + "\" [" + DateTime.Now.ToString("s") + " " + this.Minutes + "]";
             return str;
         }
 
@@ -78,13 +78,13 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             }
             for (int j = 0; j < list.Count; j++)
             {
-                SharesException exception2 = (SharesException)list[j];
-                if (exception2.forScan)
+                SharesException exception = (SharesException)list[j];
+                if (exception.forScan)
                 {
-                    str = str + exception2.ToStringNow() + ":";
+                    str = str + exception.ToStringNow() + ":";
                     continue;
                 }
-                str = str + exception2.ToString() + ":";
+                str = str + exception.ToString() + ":";
             }
             return str;
         }
@@ -98,20 +98,20 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             ArrayList list = new ArrayList();
             // The list is cut at each ':' outside brackets, so a name that contains ':' is also
             // cut, while a timed entry's ISO time stays whole and is then dropped.
-            string[] strArray = System.Text.RegularExpressions.Regex.Split(str, @":(?![^\[]*\])");
-            for (int i = 0; i < strArray.Length; i++)
+            string[] entries = System.Text.RegularExpressions.Regex.Split(str, @":(?![^\[]*\])");
+            for (int i = 0; i < entries.Length; i++)
             {
-                strArray[i] = strArray[i].TrimStart(new char[] { ' ' });
-                strArray[i] = strArray[i].TrimEnd(new char[] { ' ' });
-                if (strArray[i].Length != 0)
+                entries[i] = entries[i].TrimStart(' ');
+                entries[i] = entries[i].TrimEnd(' ');
+                if (entries[i].Length != 0)
                 {
-                    if (strArray[i].Length < 2)
+                    if (entries[i].Length < 2)
                     {
-                        list.Add(new SharesException(strArray[i]));
+                        list.Add(new SharesException(entries[i]));
                     }
                     else
                     {
-                        string item = strArray[i];
+                        string item = entries[i];
                         // The search starts at index 2, so names of one character cannot be found.
                         // The result is the name's length, because it begins after the opening
                         // quote at 0.
@@ -123,7 +123,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         else
                         {
                             item = item.Substring(1, index);
-                            string s = strArray[i];
+                            string s = entries[i];
                             index = s.IndexOf("[", index);
                             if (index < 0)
                             {
@@ -160,19 +160,19 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         {
             ArrayList list = new ArrayList();
             // Only the ':' after an entry's ']' ends it; the ISO time's own colons stay in the entry.
-            string[] strArray = System.Text.RegularExpressions.Regex.Split(str, @"(?<=\]):");
-            for (int i = 0; i < strArray.Length; i++)
+            string[] entries = System.Text.RegularExpressions.Regex.Split(str, @"(?<=\]):");
+            for (int i = 0; i < entries.Length; i++)
             {
-                strArray[i] = strArray[i].TrimStart(new char[] { ' ' });
-                strArray[i] = strArray[i].TrimEnd(new char[] { ' ' });
-                if ((strArray[i].Length != 0) && (strArray[i].Length >= 2))
+                entries[i] = entries[i].TrimStart(' ');
+                entries[i] = entries[i].TrimEnd(' ');
+                if ((entries[i].Length != 0) && (entries[i].Length >= 2))
                 {
-                    string item = strArray[i];
+                    string item = entries[i];
                     int index = item.IndexOf("\"", 2) - 1;
                     if (index >= 0)
                     {
                         item = item.Substring(1, index);
-                        string s = strArray[i];
+                        string s = entries[i];
                         index = s.IndexOf("[", index);
                         if (index >= 0)
                         {
@@ -186,9 +186,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                             {
                                 try
                                 {
-                                    string[] strArray2 = s.Split(new char[] { ' ' });
-                                    DateTime time = DateTime.Parse(strArray2[0]);
-                                    int minutes = int.Parse(strArray2[1]);
+                                    string[] parts = s.Split(' ');
+                                    DateTime time = DateTime.Parse(parts[0]);
+                                    int minutes = int.Parse(parts[1]);
                                     SharesException exception = new SharesException(item, time, minutes);
                                     // forScan is true once Date plus Minutes has passed, meaning
                                     // the share is due to be scanned again.
