@@ -293,7 +293,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 					Logs.WriteLog(LogMode.ERROR, "(Net) error wnetopen = " + nResult);
 					// Only for this result code is the extended error text fetched and logged;
 					// other codes log just the number.
-					if (nResult == 0x4B8)
+					if (nResult == (int)NERR.ERROR_EXTENDED_ERROR)
 					{
 						err = new char[2048];
 						ok = new char[1024];
