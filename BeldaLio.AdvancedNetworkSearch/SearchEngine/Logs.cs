@@ -10,7 +10,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 	{
 
 		static string logFile = "log.txt";
-		static bool LockLogFile = false;
 
 		public static bool CreateLog()
 		{
