@@ -86,7 +86,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 					// numeric after a read.
 					try
 					{
-						int i = int.Parse(_id3Year.ToString());
+						int.Parse(_id3Year);
 					}
 					catch
 					{
@@ -569,7 +569,7 @@ namespace BeldaLio.AdvancedNetworkSearch.MP3
 					id3				= new Byte[4];
 					fStream.Seek(i,SeekOrigin.Begin); //offset+tag+id
 					fStream.Read(id3,0,4);
-					framestr		= (System.Text.Encoding.Default.GetString(id3)).ToString();
+					framestr		= System.Text.Encoding.Default.GetString(id3);
 
 					id3				= new Byte[4];
 					fStream.Seek(i+4,SeekOrigin.Begin); //offset+tag+id+size

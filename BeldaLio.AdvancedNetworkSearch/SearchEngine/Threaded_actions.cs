@@ -855,9 +855,9 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             IcmpPacket PacketIcmp = new IcmpPacket();
             PacketIcmp.Type = ICMP_ECHO;
             PacketIcmp.SubCode = 0;
-            PacketIcmp.CheckSum = UInt16.Parse("0");
-            PacketIcmp.Identifier = UInt16.Parse("45");
-            PacketIcmp.SequenceNumber = UInt16.Parse("0");
+            PacketIcmp.CheckSum = 0;
+            PacketIcmp.Identifier = 45;
+            PacketIcmp.SequenceNumber = 0;
             //Buffer size
             int PingData = 32;
             PacketIcmp.Data = new byte[PingData];
