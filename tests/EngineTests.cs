@@ -225,7 +225,7 @@ namespace BeldaLio.Tests
             Assert.True(Logs.CreateLog());
             string file = Path.Combine(Path.GetDirectoryName(typeof(Logs).Assembly.Location), "log.txt");
             string mark = Guid.NewGuid().ToString("N");
-            Logs.WriteLog(LogMode.file, "error " + mark);
+            Logs.WriteLog(LogMode.Error, "error " + mark);
             Logs.WriteLog(LogMode.Debug, "debug " + mark);
             string text = File.ReadAllText(file);
             Assert.Contains("error " + mark, text);

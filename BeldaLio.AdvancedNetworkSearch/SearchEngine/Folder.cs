@@ -126,7 +126,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 // Absolute paths are used, so it does not matter which directory the previous
                 // recursive call left the session in.
                 client.ChDir(foldername);
-                Logs.WriteLog(LogMode.Good, "(FTP) Chdir to '" + foldername + "'");
+                Logs.WriteLog(LogMode.Debug, "(FTP) Chdir to '" + foldername + "'");
             }
             catch (Exception exception)
             {
@@ -155,11 +155,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             // The counts of files and folders are taken before filtering, so the collections are
             // sized for every entry even when the filter drops some.
             ArrayList entries = new ArrayList(list.Count);
-            Logs.WriteLog(LogMode.Good, "(FTP) Got " + list.Count + " strings");
+            Logs.WriteLog(LogMode.Debug, "(FTP) Got " + list.Count + " strings");
             for (int i = 0; i < list.Count; i++)
             {
                 string str = (string) list[i];
-                Logs.WriteLog(LogMode.Good, " " + i + " " + str);
+                Logs.WriteLog(LogMode.Debug, " " + i + " " + str);
                 FTPResponseParser parser = FTPResponseParser.Parse(str);
                 if (parser.type != ShareType.UNKNOW)
                 {

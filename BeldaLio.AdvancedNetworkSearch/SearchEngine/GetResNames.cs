@@ -290,7 +290,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 				string oks;
 				if (nResult != (int)NERR.NERR_Success)
 				{
-					Logs.WriteLog(LogMode.ERROR, "(Net) error wnetopen = " + nResult);
+					Logs.WriteLog(LogMode.Error, "(Net) error wnetopen = " + nResult);
 					// Only for this result code is the extended error text fetched and logged;
 					// other codes log just the number.
 					if (nResult == (int)NERR.ERROR_EXTENDED_ERROR)
@@ -300,7 +300,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 						WNetGetLastError(ref nResult, err, err.Length, ok, ok.Length);
 						errs = new string(err);
 						oks = new string(ok);
-						Logs.WriteLog(LogMode.WARNING, "(Net) error " + errs + "  :  " + oks);
+						Logs.WriteLog(LogMode.Warning, "(Net) error " + errs + "  :  " + oks);
 					}
 					return;
 				}
@@ -365,7 +365,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			{
 				// An exception anywhere ends this container's enumeration and is only logged.
 				// Names added so far stay in list.
-				Logs.WriteLog(LogMode.TRACE, "(IPRanges) error!! " + e.Message);
+				Logs.WriteLog(LogMode.Debug, "(IPRanges) error!! " + e.Message);
 				if (lpBuffer != IntPtr.Zero) { Marshal.FreeHGlobal(lpBuffer); WNetCloseEnum(hEnum); }
 			}
 		}
@@ -416,7 +416,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 							ptr += Marshal.SizeOf(typeof(NETRESOURCE));
 							if (templ == MyNet.lpRemoteName )
 							{
-								Logs.WriteLog(LogMode.TRACE, "search comps");
+								Logs.WriteLog(LogMode.Debug, "search comps");
 								if (((int) MyNet.dwUsage & (int) RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER) == (int) RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER)
 								{
 									// Enumeration below the matched entry starts at depth 0.

@@ -70,18 +70,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 		Info,
 		Warning,
 		Verbose,
-		Debug,
-		Critical = System,
-		Message = Info,
-		Good = Debug,
-		Detailed = Verbose,
-		Short = Error,
-		Medium = Info,
-		INFO = Info,
-		TRACE = Debug,
-		ERROR = Error,
-		WARNING = Warning,
-		trace = Debug,
-		file = Error
+		Debug
 	}
 }

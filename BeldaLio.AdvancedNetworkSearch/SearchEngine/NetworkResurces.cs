@@ -50,7 +50,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 		public ArrayList GetResources(ref ArrayList StackList)
 		{
 			ExcludeLocalIPs = false;
-			Logs.WriteLog(LogMode.INFO, "(INFO) Detecting network.");
+			Logs.WriteLog(LogMode.Info, "(INFO) Detecting network.");
 			IsSearching = true;
 			GetNames(ref StackList);
 			while(StackList.Count != 0)
@@ -69,7 +69,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			{
 				ServiceSQL.WriteLog("(IPRanges) " + IPRanges[i]);
 			}
-			Logs.WriteLog(LogMode.INFO, "(INFO) Detecting network...done.");
+			Logs.WriteLog(LogMode.Info, "(INFO) Detecting network...done.");
 			return IPRanges;
 		}
 
@@ -159,7 +159,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			catch {}
 			for (int k=0; k<IPList.Count; k++)
 			{
-				Logs.WriteLog(LogMode.TRACE, "(IPRanges) " + name + " has ip " + IPList[k]);
+				Logs.WriteLog(LogMode.Debug, "(IPRanges) " + name + " has ip " + IPList[k]);
 			}
 			return IPList;
 		}

@@ -36,13 +36,13 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 			ScaningHost = " ";
 			try
 			{
-				Logs.WriteLog(LogMode.Detailed,"(Ping) Start save Ping");
+				Logs.WriteLog(LogMode.Verbose,"(Ping) Start save Ping");
                 ServiceSQL.UpdatePingInfo(List);
-                Logs.WriteLog(LogMode.Detailed,"(Ping) End save Ping");
+                Logs.WriteLog(LogMode.Verbose,"(Ping) End save Ping");
 			}
 			catch(Exception e)
 			{
-				Logs.WriteLog(LogMode.Short,"(Ping) Save Error: " + e.Message);
+				Logs.WriteLog(LogMode.Error,"(Ping) Save Error: " + e.Message);
 				return false;
 			}
 			return true;
@@ -54,7 +54,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 		{
 			try
 			{
-				Logs.WriteLog(LogMode.Medium,"(Ping) starting Ping");
+				Logs.WriteLog(LogMode.Info,"(Ping) starting Ping");
 				for(int index = 0; index < ListToScan.Count;index++)
 				{
 					try
@@ -92,14 +92,14 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 					}
 					catch(Exception e)
 					{
-						Logs.WriteLog(LogMode.Short,"(Ping) GOin Error:" + e.Message);
+						Logs.WriteLog(LogMode.Error,"(Ping) GOin Error:" + e.Message);
 					}
 				}
-				Logs.WriteLog(LogMode.Medium,"(Ping) finished Ping");
+				Logs.WriteLog(LogMode.Info,"(Ping) finished Ping");
 			}
 			catch(Exception e)
 			{
-				Logs.WriteLog(LogMode.Short,"(Ping) GO Error:" + e.Message);
+				Logs.WriteLog(LogMode.Error,"(Ping) GO Error:" + e.Message);
 			}
 			// Runs after both a normal finish and an outer error, so the worker always reaches the
 			// stopped state.

@@ -86,7 +86,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception exp)
                 {
-                    Logs.WriteLog(LogMode.Critical, "Proccesing block Error: " + exp.Message);
+                    Logs.WriteLog(LogMode.System, "Proccesing block Error: " + exp.Message);
                 }
 
                 //if job is done
@@ -113,7 +113,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception exp)
                     {
-                        Logs.WriteLog(LogMode.Critical, "Periodic service Error: " + exp.Message);
+                        Logs.WriteLog(LogMode.System, "Periodic service Error: " + exp.Message);
                     }
                     #endregion
 
@@ -131,7 +131,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception exp)
                         {
-                            Logs.WriteLog(LogMode.Critical, "Periodic main Error: " + exp.Message);
+                            Logs.WriteLog(LogMode.System, "Periodic main Error: " + exp.Message);
                         }
                         #endregion
                     }
@@ -156,7 +156,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
             threads.Clean();
 
-            Logs.WriteLog(LogMode.Message, "Network search engine stoped");
+            Logs.WriteLog(LogMode.Info, "Network search engine stoped");
         }
 
         public void StartSearch()
@@ -200,10 +200,10 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             }
             catch (Exception exp)
             {
-                Logs.WriteLog(LogMode.Message, "Failed to start Search Engine: " + exp.Message);
+                Logs.WriteLog(LogMode.Info, "Failed to start Search Engine: " + exp.Message);
             }
 
-            Logs.WriteLog(LogMode.Message, "Network search engine started");
+            Logs.WriteLog(LogMode.Info, "Network search engine started");
 
 
             #region NetBios
@@ -219,7 +219,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception exp)
                     {
-                        Logs.WriteLog(LogMode.Message, "(IPRanges) Start Error: " + exp.Message);
+                        Logs.WriteLog(LogMode.Info, "(IPRanges) Start Error: " + exp.Message);
                     }
                 }
                 else
@@ -237,7 +237,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
         private void GetResurses()
         {
-            Logs.WriteLog(LogMode.Message, "(IPRanges) Starting detect network...");
+            Logs.WriteLog(LogMode.Info, "(IPRanges) Starting detect network...");
             try
             {
                 NetworkResurces resources = new NetworkResurces();
@@ -249,7 +249,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             {
                 Logs.WriteLog(LogMode.Error, "(IPRanges) GetResurses Error: " + exp.Message);
             }
-            Logs.WriteLog(LogMode.Message, "(IPRanges) Finished detect network");
+            Logs.WriteLog(LogMode.Info, "(IPRanges) Finished detect network");
             GetResursesThread = null;
         }
 
@@ -477,7 +477,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
                 Thread.Sleep(2);
 
-                Logs.WriteLog(LogMode.Message, "(Stats) Statistic calculated.. comps: " +
+                Logs.WriteLog(LogMode.Info, "(Stats) Statistic calculated.. comps: " +
                                                             Configuration.Statistica.HostsCount + " size: " +
                                                             Configuration.Statistica.TotalSize + ".");
 

@@ -94,7 +94,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                     "GetListToPing Error: " + ex.Message);
                 }
             }
@@ -124,7 +124,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                     "GetListToPing Error: " + ex.Message);
                 }
 
@@ -155,7 +155,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                     "SetIsNotScanning Error: " + ex.Message);
                 }
                 
@@ -188,7 +188,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                     "SetIsNotScanning Error: " + ex.Message);
                 }
                 try
@@ -252,7 +252,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetStartHostScan Up Error: " + ex.Message);
                 }
                 // On success the connection is left open on purpose, because the delete below
@@ -295,7 +295,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
                     ok = false;
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetStartHostScan Error: " + ex.Message);
                 }
                 finally
@@ -346,7 +346,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      }
                      catch (Exception ex)
                      {
-                         Logs.WriteLog(LogMode.file,
+                         Logs.WriteLog(LogMode.Error,
                                          "SetStartHostScan Error: " + ex.Message);
                          ok = false;
                      }
@@ -383,7 +383,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      catch (Exception ex)
                      {
                          ok = false;
-                         Logs.WriteLog(LogMode.file,
+                         Logs.WriteLog(LogMode.Error,
                                          "SetStartHostScan Error: " + ex.Message);
                      }
                      try
@@ -454,7 +454,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 {
                     if (command.Transaction != null)
                         command.Transaction.Rollback();
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetEndHostScanShares Trans Error: " + ex.Message);
                     ok = false;
                 }
@@ -512,7 +512,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 {
                     if (command.Transaction != null)
                         command.Transaction.Rollback();
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetEndHostScanShares Trans Error: " + ex.Message);
                     ok = false;
                 }
@@ -582,7 +582,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetEndHostScanShares Error: " + ex.Message +
                                     "\n Cmd: " + sql);
                     ok = false;
@@ -625,7 +625,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetEndHostScanShares Error: " + ex.Message +
                                     "\n Cmd: " + sql);
                     ok = false;
@@ -717,7 +717,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "SetEndHostScanShares Error: " + ex.Message );
                                   
                     ok = false;
@@ -776,7 +776,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "SetEndHostScanShares Error: " + ex.Message 
                                           +"\n Cmd: " + sql);
                         ok = false;
@@ -813,7 +813,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "SetEndHostScanShares Error: " + ex.Message 
                                         + "\n Cmd: " + sql );
                         ok = false;
@@ -898,7 +898,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     catch (Exception ex)
                     {
                         ok = false;
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "SetEndHostScan Error: " + ex.Message
                                         + "\n" + sql );
                     }
@@ -1021,7 +1021,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file, "SaveSQLFiles Error:" + ex.Message + "\n" + names + "\n" + sizes);
+                        Logs.WriteLog(LogMode.Error, "SaveSQLFiles Error:" + ex.Message + "\n" + names + "\n" + sizes);
 
                         ids = "";
                     }
@@ -1073,7 +1073,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.WriteLog(LogMode.file, "SaveSQLFiles Error: " + ex.Message);
+                            Logs.WriteLog(LogMode.Error, "SaveSQLFiles Error: " + ex.Message);
                             ids = "";
 
                         }
@@ -1171,7 +1171,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     names.Length + Folders.folders[start].Name.Length < 4000
                     && sizes.Length + Folders.folders[start].SizeWithSubDirectory.ToString().Length < 4000));
 
-                Logs.WriteLog(LogMode.trace, "SaveSQLFolders:" + names + "," + sizes);
+                Logs.WriteLog(LogMode.Debug, "SaveSQLFolders:" + names + "," + sizes);
 
                 
 
@@ -1206,7 +1206,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                      }
                      catch (Exception ex)
                      {
-                         Logs.WriteLog(LogMode.file, "SaveSQLFolders Error:" + ex.Message);
+                         Logs.WriteLog(LogMode.Error, "SaveSQLFolders Error:" + ex.Message);
 
                      }
                      try
@@ -1256,7 +1256,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                          }
                          catch (Exception ex)
                          {
-                             Logs.WriteLog(LogMode.file, "SaveSQLFolders Error: " + ex.Message);
+                             Logs.WriteLog(LogMode.Error, "SaveSQLFolders Error: " + ex.Message);
                          }
                          try
                          {
@@ -1305,7 +1305,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
+                    Logs.WriteLog(LogMode.Error, "SavePath Error:" + ex.Message);
                     PathID = -1;
                 }
                 try
@@ -1346,7 +1346,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file, "SavePath Error:" + ex.Message);
+                        Logs.WriteLog(LogMode.Error, "SavePath Error:" + ex.Message);
                         PathID = -1;
                     }
                     try
@@ -1459,7 +1459,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1489,7 +1489,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1546,7 +1546,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "Error DeleteOldHost: " + ex.Message);
                 }
                 try
@@ -1583,7 +1583,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "DeleteOldShares Error: " + ex.Message);
                 }
                 try
@@ -1628,7 +1628,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1666,7 +1666,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1717,7 +1717,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfExtension Error: " + ex.Message);
                     count = 0;
                 }
@@ -1758,7 +1758,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfExtension Error: " + ex.Message);
                     count = 0;
                 }
@@ -1798,7 +1798,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfHosts Error: " + ex.Message);
                     count = 0;
                 }
@@ -1834,7 +1834,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetCountOfHosts Error: " + ex.Message);
                     count = 0;
                 }
@@ -1880,7 +1880,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetSumSizeOfShares Error: " + ex.Message);
                     count = 0;
                 }
@@ -1918,7 +1918,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetSumSizeOfShares Error: " + ex.Message + " ; "
                                     + sql + " ; " + res);
                     count = 0;
@@ -1984,7 +1984,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetHostsToSharesScan Error: " + ex.Message);
                 }
                 return mem;
@@ -2010,7 +2010,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "GetHostsToSharesScan Error: " + ex.Message);
                 }
                 return mem;
@@ -2033,7 +2033,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
         /// </summary>
         static public bool UpdateHostInfo(HostInfo info)
         {
-            Logs.WriteLog(LogMode.trace, "UpdateHostInfo: " + info.IP + "  " + info.IsActive);
+            Logs.WriteLog(LogMode.Debug, "UpdateHostInfo: " + info.IP + "  " + info.IsActive);
             if (Configuration.SqlServerType == SQLServerType.MSSQL)
             {
                 SqlCommand command = new SqlCommand();
@@ -2078,7 +2078,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "UpdateHostInfo Error: " + ex.Message);
                     res = 0;
                 }
@@ -2145,7 +2145,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "UpdateHostInfo Error:" + sql + " " + ex.Message);
                         res = 0;
 
@@ -2221,7 +2221,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "InsertHostInfo Error: " + ex.Message);
                         res = false;
                     }
@@ -2290,7 +2290,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.WriteLog(LogMode.file,
+                            Logs.WriteLog(LogMode.Error,
                                             "InsertHostInfo Error:" + sql + " " + ex.Message);
                             res = false;
                         }
@@ -2385,7 +2385,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "UpdatePingInfo Error: " + ex.Message);
                         // The connection is closed here because the method returns before the
                         // common close below.
@@ -2458,7 +2458,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "UpdatePingInfo Error: " + ex.Message);
                     }
                     try
@@ -2522,7 +2522,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     }
                     catch (Exception ex)
                     {
-                        Logs.WriteLog(LogMode.file,
+                        Logs.WriteLog(LogMode.Error,
                                         "UpdatePingInfo Error: " + ex.Message);
                     }
                     try
@@ -2655,7 +2655,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     catch (Exception ex)
                     {
 
-                        Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message);
+                        Logs.WriteLog(LogMode.Error, "SaveMp3s Error: " + ex.Message);
                     }
                     try
                     {
@@ -2697,7 +2697,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                         }
                         catch (Exception ex)
                         {
-                            Logs.WriteLog(LogMode.file, "SaveMp3s Error: " + ex.Message 
+                            Logs.WriteLog(LogMode.Error, "SaveMp3s Error: " + ex.Message 
                                 + "\n\r" + names + "; "  
                                 + sizes  + "; "
                                 + nameids  + "; "
@@ -2778,7 +2778,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "UpdateFullTextCatalog Error: " + ex.Message);
                     return;
                 }
@@ -2786,7 +2786,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
 
                 if (connection.State != ConnectionState.Open)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "UpdateFullTextCatalog Error: Can't connect to sql server");
                     return;
                 }
@@ -2847,7 +2847,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "UpdateFullTextCatalog Error: " + ex.Message);
                     error = true;
                 }
@@ -2916,7 +2916,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                             {
 
 
-                                Logs.WriteLog(LogMode.file,
+                                Logs.WriteLog(LogMode.Error,
                                                 "UpdateFullTextCatalog Error: " + ex.Message);
                                 error = true;
                             }
@@ -2969,7 +2969,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
+                    Logs.WriteLog(LogMode.Error, "getFullTextLostRows error" + ex.Message);
                 }
             }
             else
@@ -2991,7 +2991,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 catch (Exception ex)
                 {
 
-                    Logs.WriteLog(LogMode.file, "getFullTextLostRows error" + ex.Message);
+                    Logs.WriteLog(LogMode.Error, "getFullTextLostRows error" + ex.Message);
                 }
             }
 
@@ -3105,7 +3105,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                 }
                 catch (Exception ex)
                 {
-                    Logs.WriteLog(LogMode.file,
+                    Logs.WriteLog(LogMode.Error,
                                     "Error ShrinkDatabaseLog: " + ex.Message);
                     ok = false;
                 }
