@@ -497,11 +497,11 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             // The port is only a placeholder; ReceiveFrom overwrites this with the sender's
             // endpoint.
             EndPoint ClientEP = new IPEndPoint(IPAddress.Any, 11000);
-            Scan.StateObject state = new Scan.StateObject();
+            StateObject state = new StateObject();
             try
             {
                 DateTime dt = DateTime.Now;
-                 clt.ReceiveFrom(state.responseBytes, 0, 1024, SocketFlags.None, ref ClientEP);
+                 clt.ReceiveFrom(state.responseBytes, 0, StateObject.RESPONSE_BUFFER_SIZE, SocketFlags.None, ref ClientEP);
                 clt.Close();
                 Logs.WriteLog(LogMode.Verbose, "(INFO) receive time: " + (DateTime.Now - dt).ToString());
             }
@@ -993,7 +993,6 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             counter=0;
             while (size>0)
             {
-                UInt16 val = buffer[counter];
                 cksum+=System.Convert.ToInt32(buffer[counter]);
                 counter+=1;
                 size--;
