@@ -262,7 +262,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             if (Status == SearchThreadState.Stoped)
                 return;
 
-            for (int i = 0; i < threads.Count; i++)
+            for (int i = threads.Count - 1; i >= 0; i--)
             {
                 ThreadRoutine t = threads.GetThread(i);
 
@@ -284,7 +284,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
             // Setting Paused first keeps the loop from starting new work while the threads are
             // being killed.
             Status = SearchThreadState.Paused;
-            for (int i = 0; i < threads.Count; i++)
+            for (int i = threads.Count - 1; i >= 0; i--)
             {
                 ThreadRoutine t = threads.GetThread(i);
 
@@ -338,7 +338,7 @@ namespace BeldaLio.AdvancedNetworkSearch.SearchEngine
                     Status == SearchThreadState.Paused ||
                     Status == SearchThreadState.Waiting)
             {
-                for (int i = 0; i < threads.Count; i++)
+                for (int i = threads.Count - 1; i >= 0; i--)
                 {
                     ThreadRoutine t = threads.GetThread(i);
 
